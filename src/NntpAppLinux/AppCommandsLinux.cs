@@ -10,9 +10,7 @@ using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Generators;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
-using NntpApp.nntp.nzb;
 using NntpApp.nntp.rar;
-using NntpApp.nntp.search;
 using NntpApp.nntp.config;
 using NntpApp.nntp.scheduler;
 using NntpApp.nntp;
@@ -36,6 +34,10 @@ namespace NntpAppLinux
 		}
 
 		public override void ShowFlatrateInfo()
+		{
+		}
+
+		public override void OpenView(Link viewLink)
 		{
 		}
 

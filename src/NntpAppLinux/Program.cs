@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Ports;
 using System.Threading;
 using NntpApp.util;
-using NntpApp.forms;
 using NntpApp.web;
 
 

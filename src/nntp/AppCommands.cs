@@ -5,18 +5,9 @@ using System.Collections.Generic;
 using NntpApp.nntp.scheduler;
 using NntpApp.search;
 using NntpApp.nntp;
-using NntpApp.nntp.auth;
 using NntpApp.nntp.server;
 using NntpApp.nntp.config;
-using NntpApp.outlook;
-using NntpApp.registry;
 using NntpApp.util;
-using NntpApp.util.ui;
-using NntpApp.util.ui.controls;
-using NntpApp.util.ui.forms;
-using NntpApp.util.ui.forms.client;
-using NntpApp.util.ui.models;
-using NntpApp.util.ui.views;
 using Timer=System.Windows.Forms.Timer;
 
 namespace NntpApp.nntp

@@ -350,7 +350,7 @@ namespace NntpApp.nntp
 				dir.Delete();
 		}
 
-		public static void AddInitFunctions(ThreadStart[] functions)
+		public static void AddInitFunctions(params ThreadStart[] functions)
 		{
 			initFunctions.AddRange(functions);
 		}
@@ -377,7 +377,7 @@ namespace NntpApp.nntp
 			return true;
 		}
 
-		public static bool Exit(ThreadStart[] exitFunctions)
+		public static bool Exit(params ThreadStart[] exitFunctions)
 		{
 			AppLog.Log("AppEvents.Exit()");
 			// Shares syncInit with Init, so exit waits for a running init, and the isExit flag

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using NntpApp.nntp.filedownload;
 using NntpApp.task;
 using NntpApp.util;
 

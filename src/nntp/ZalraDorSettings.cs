@@ -1,4 +1,3 @@
-using ZalraDor.updater;
 using NntpApp.util;
 
 namespace NntpApp.nntp

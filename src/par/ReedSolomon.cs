@@ -4,7 +4,7 @@ using System.IO;
 
 using NntpApp.util;
 using NntpApp.task;
-using NntpApp.Errors;
+using static NntpApp.par.Errors;
 
 namespace NntpApp.par
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using NntpApp.util;
 using NntpApp.nntp;
 using NntpApp.nntp.config;
-using NntpApp.nntp.compress;
 using NntpApp.nntp.thumbnail;
 using NntpApp.nntp.server;
 

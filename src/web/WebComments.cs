@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using NntpApp.nntp;
 using NntpApp.nntp.server;
-using NntpApp.nntp.nzb;
 
 using NntpApp.util;
 

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 
 using NntpApp.nntp.server;
-using NntpApp.nntp.nzb;
 
 using NntpApp.util;
 

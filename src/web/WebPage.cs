@@ -4,10 +4,7 @@ using System;
 using NntpApp.util;
 using NntpApp.nntp;
 using NntpApp.nntp.server;
-using NntpApp.nntp.logger;
-using NntpApp.nntp.nzb;
 
-using NntpApp.Resources;
 
 namespace NntpApp.web
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using NntpApp.util;
-using NntpApp.config;
 
 namespace NntpApp.web
 {

@@ -1,8 +1,6 @@
 using NntpApp.search;
 using NntpApp.nntp;
 using ZalraDor.search;
-using ZalraDor.ui;
-using ZalraDor.util;
 using NntpApp.util;
 
 namespace ZalraDor.nntp

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Collections.Generic;
 
 using NntpApp.util;
-using NntpApp.util.ui.controls;
 using NntpApp.nntp.server;
 using NntpApp.util.httpd;
 using NntpApp.search;

@@ -7,6 +7,7 @@ using NntpApp.util.httpd;
 using NntpApp.par;
 using NntpApp.nntp.server;
 using NntpApp.tracking;
+using NntpApp.nntp.audio;
 using NntpApp.task;
 
 namespace NntpApp.nntp.autodl

@@ -25,7 +25,7 @@ namespace NntpApp.nntp.proxy
 				if (ClientTest.Instance.TestNoNet)
 					throw new IOException("Test: No network");
 
-				if (ProxyConfig.ProxyType == ProxyType.None)
+				if (ProxyConfig.ProxyType == ProxyType.NoProxy)
 					return NewSocket(server, NewTcpClient(server, port, connectTimeout), speedLimit, ssl, sslName, sslFlags);
 				else if (ProxyConfig.ProxyType == ProxyType.Socks4)
 					return NewSocket(server, Socks4.Connect(ProxyConfig, server, port, connectTimeout), speedLimit, ssl, sslName, sslFlags);

@@ -241,7 +241,7 @@ public class ErrorDiagnosis {
 	/// the run.
 	/// </summary>
 	private void TestConfig() {
-		if (AppConfig.Instance.ProxyConfig.ProxyType != Socks.SocksConfig.ProxyTypeEnum.None)
+		if (AppConfig.Instance.ProxyConfig.ProxyType != ProxyType.NoProxy)
 			AddMsg(ErrorType.Info, resources["info_proxyserver", AppConfig.Instance.ProxyConfig.ProxyServer]);
 
 		if (AppEvents.IsPaused)

@@ -74,7 +74,7 @@ namespace NntpApp.nntp.server
             // set and there is no later retry.
             for (int i = 0; i < 3; i++)
             {
-                using (RpcClient rpc = new RpcClient(AppConfig.Instance.IsAccountConfigured ? RpcClient.ServerType.MainLogon : RpcClient.ServerType.MainAnonymous))
+                using (RpcClient rpc = new RpcClient(AppConfig.Instance.IsAccountConfigured ? RpcClient.ServerType.Search : RpcClient.ServerType.SearchAnonymous))
                 {
                     try
                     {
@@ -142,7 +142,7 @@ namespace NntpApp.nntp.server
                 {
                     try
                     {
-                        using (RpcClient rpc = new RpcClient(AppConfig.Instance.IsAccountConfigured ? RpcClient.ServerType.MainLogon : RpcClient.ServerType.MainAnonymous))
+                        using (RpcClient rpc = new RpcClient(AppConfig.Instance.IsAccountConfigured ? RpcClient.ServerType.Search : RpcClient.ServerType.SearchAnonymous))
                         {
                             while (sArticles.Count > 0)
                             {

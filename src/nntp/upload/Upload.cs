@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using NntpApp.nntp.server;
-using NntpApp.nntp.model;
 using NntpApp.util;
-using NntpApp.model;
 
 namespace NntpApp.nntp.upload
 {

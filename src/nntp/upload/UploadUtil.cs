@@ -121,7 +121,7 @@ namespace NntpApp.nntp.upload
                 {
                     List<Upload> ups;
                     int numTotalResults;
-                    using (RpcClient rpc = new RpcClient(login ? RpcClient.ServerType.UploadApp : RpcClient.ServerType.UploadAppNoLogin))
+                    using (RpcClient rpc = new RpcClient(login ? RpcClient.ServerType.Upload : RpcClient.ServerType.UploadAnonymous))
                     {
                         ups = UploadRPC.GetUploadList(rpc, query, ID, offset, count, out numTotalResults);
                     }
