@@ -1,0 +1,10 @@
+namespace NntpApp.nntp
+{
+	public enum DownloadFolderMessage
+	{
+		DownloadFolderBecameAvailable,
+		DownloadFolderBecameUnavailable,
+		DownloadFolderContentsChanged,
+		DownloadFolderPathChanged
+	}
+}
