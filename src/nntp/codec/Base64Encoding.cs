@@ -43,9 +43,9 @@ namespace NntpApp.nntp.codec {
             // Padding at the third or fourth character suppresses the second or third byte of the
             // group.
             if (line[pos - 2] != '=')
-              res[idx++] = (char)v2;
+              res[idx++] = (char)(v2 & 0xFF);
             if (line[pos - 1] != '=')
-              res[idx++] = (char)v3;
+              res[idx++] = (char)(v3 & 0xFF);
             break;
 
           case 3:
