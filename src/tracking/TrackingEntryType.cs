@@ -1,0 +1,10 @@
+namespace NntpApp.tracking
+{
+	/// <summary>
+	/// Kind of a TrackingLog entry.
+	/// </summary>
+	public enum TrackingEntryType
+	{
+		Info = 0
+	}
+}
