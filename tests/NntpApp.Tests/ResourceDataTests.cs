@@ -20,17 +20,15 @@ namespace NntpApp.Tests
 		{
 			lock (sync)
 			{
-				// The singletons may be set up already by another test class of this run.
-				if (StringUtil.IsEmpty(Program.CfgPath))
-				{
-					// An empty config folder, so the lists fall back to the resource file.
-					Program.CfgPath = Path.Combine(Path.GetTempPath(), "nntpapp-tests-" + Guid.NewGuid().ToString("N"));
-					Directory.CreateDirectory(Program.CfgPath);
-				}
-				if (PlatformSpecific.Instance == null)
-					PlatformSpecific.Instance = new PlatformSpecificLinux();
+				// The singletons may be set up already by another test class of this run. An empty
+				// config folder makes the newsgroup lists fall back to the resource file.
 				if (AppConfig.Instance == null)
+				{
+					Program.CfgPath = Path.Combine(Path.GetTempPath(), "NntpApp.Tests." + Guid.NewGuid().ToString("N"));
+					Directory.CreateDirectory(Program.CfgPath);
+					PlatformSpecific.Instance = new PlatformSpecificLinux();
 					AppConfig.Initialize(new NntpConfigAccessor());
+				}
 				if (ResourceData.Instance == null)
 					ResourceData.Initialize();
 				if (XResourceLoader.Instance == null)
