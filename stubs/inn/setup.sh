@@ -10,10 +10,14 @@ export DEBIAN_FRONTEND=noninteractive
 CONF=/etc/news
 GROUPS_="alt.binaries.sample alt.binaries.sample.pictures alt.binaries.sample.music"
 
-if ! dpkg-query -W -f='${Status}' inn2 2>/dev/null | grep -q "ok installed"; then
+PKGS=""
+for p in inn2 par2 unrar-free python3 openssl libjpeg-turbo-progs; do
+	dpkg-query -W -f='${Status}' $p 2>/dev/null | grep -q "ok installed" || PKGS="$PKGS $p"
+done
+if [ -n "$PKGS" ]; then
 	apt-cache show inn2 >/dev/null 2>&1 || apt-get update -q </dev/null
 	# The postinst of inn2 fails until inn.conf has a domain, so it is set and configured again.
-	apt-get install -y -q inn2 par2 unrar-free python3 openssl </dev/null || true
+	apt-get install -y -q $PKGS </dev/null || true
 	grep -q "^domain:" $CONF/inn.conf || sed -i "s/^#domain:.*/domain:                      localdomain/" $CONF/inn.conf
 	dpkg --configure -a </dev/null
 fi
