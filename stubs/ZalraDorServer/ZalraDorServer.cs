@@ -50,6 +50,8 @@ namespace ZalraDorStub
 		{
 			LoadOrCreateKey();
 			listener = new TcpListener(IPAddress.Loopback, Settings.Port);
+			// a test may start the server again at once on the same port
+			listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 			listener.Start();
 			running = true;
 			acceptThread = new Thread(Accept);
