@@ -21,8 +21,8 @@ namespace NntpApp.Tests
 		[Fact]
 		public void JoinsNumberedPiecesInOrderAndMovesOtherFiles()
 		{
-			PartDTestEnv.Init();
-			string dir = PartDTestEnv.NewTempDir();
+			TestEnv.Init();
+			string dir = TestEnv.NewTempDir();
 			string outFolder = Path.Combine(dir, "out");
 			List<FileDescription> files = new List<FileDescription>();
 			files.Add(Desc(dir, "movie.avi.002", "BBB"));

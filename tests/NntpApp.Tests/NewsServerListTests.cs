@@ -8,10 +8,6 @@ using Xunit;
 
 namespace NntpApp.Tests
 {
-	/// <summary>
-	/// Shares the AppConfig singleton with other tests of this collection.
-	/// </summary>
-	[Collection("AppConfig")]
 	public class NewsServerListTests
 	{
 		/// <summary>
@@ -32,13 +28,7 @@ namespace NntpApp.Tests
 
 		static NewsServerList CreateList()
 		{
-			if (AppConfig.Instance == null)
-			{
-				Program.CfgPath = Path.Combine(Path.GetTempPath(), "NntpApp.Tests." + Guid.NewGuid().ToString("N"));
-				Directory.CreateDirectory(Program.CfgPath);
-				PlatformSpecific.Instance = new PlatformSpecificLinux();
-				AppConfig.Initialize(new NntpConfigAccessor());
-			}
+			TestEnv.Init();
 			NewsServerList list = new NewsServerList();
 			list.SetServers(new List<NewsServer> {
 				Server(1, false, false, false),

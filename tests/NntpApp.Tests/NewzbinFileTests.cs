@@ -29,8 +29,8 @@ namespace NntpApp.Tests
 		[Fact]
 		public void LoadsFilesAsTheWizardConvertsThem()
 		{
-			PartDTestEnv.Init();
-			string file = Path.Combine(PartDTestEnv.NewTempDir(), "sample.nzb");
+			TestEnv.Init();
+			string file = Path.Combine(TestEnv.NewTempDir(), "sample.nzb");
 			File.WriteAllText(file, Nzb);
 
 			NewzbinFile nzb = new NewzbinFile();

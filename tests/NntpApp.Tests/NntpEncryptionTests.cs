@@ -13,10 +13,6 @@ using Xunit;
 
 namespace NntpApp.Tests
 {
-	/// <summary>
-	/// Shares the AppConfig singleton with other tests of this collection.
-	/// </summary>
-	[Collection("AppConfig")]
 	public class NntpEncryptionTests
 	{
 		[Fact]
@@ -44,13 +40,7 @@ namespace NntpApp.Tests
 		[Fact]
 		public void StoredCredentialsRoundTripThroughConfig()
 		{
-			if (AppConfig.Instance == null)
-			{
-				Program.CfgPath = Path.Combine(Path.GetTempPath(), "NntpApp.Tests." + Guid.NewGuid().ToString("N"));
-				Directory.CreateDirectory(Program.CfgPath);
-				PlatformSpecific.Instance = new PlatformSpecificLinux();
-				AppConfig.Initialize(new NntpConfigAccessor());
-			}
+			TestEnv.Init();
 
 			PlatformSpecific writer = new PlatformSpecificLinux();
 			writer.SetUsername("sample");

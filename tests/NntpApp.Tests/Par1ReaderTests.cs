@@ -45,7 +45,7 @@ namespace NntpApp.Tests
 		[Fact]
 		public void ReadsFileList()
 		{
-			string file = Path.Combine(PartDTestEnv.NewTempDir(), "set.par");
+			string file = Path.Combine(TestEnv.NewTempDir(), "set.par");
 			File.WriteAllBytes(file, MakePar1());
 
 			Par1File par = Par1Reader.ReadFile(file, null);
@@ -62,7 +62,7 @@ namespace NntpApp.Tests
 		{
 			byte[] par = MakePar1();
 			par[par.Length - 1] ^= 1;
-			string file = Path.Combine(PartDTestEnv.NewTempDir(), "set.par");
+			string file = Path.Combine(TestEnv.NewTempDir(), "set.par");
 			File.WriteAllBytes(file, par);
 
 			Assert.Null(Par1Reader.ReadFile(file, null));

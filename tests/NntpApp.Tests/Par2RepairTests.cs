@@ -13,40 +13,13 @@ namespace NntpApp.Tests
 	/// The program state the par, verify and post-processing classes read: config folder,
 	/// platform, config with an empty download folder, and the string tables.
 	/// </summary>
-	internal static class PartDTestEnv
-	{
-		private static readonly object sync = new object();
-		private static bool done;
-
-		public static void Init()
-		{
-			lock (sync)
-			{
-				if (done) return;
-				done = true;
-				string dir = NewTempDir();
-				if (Program.CfgPath == null) Program.CfgPath = dir;
-				if (PlatformSpecific.Instance == null) PlatformSpecific.Instance = new PlatformSpecificLinux();
-				if (AppConfig.Instance == null) AppConfig.Initialize(new NntpConfigAccessor());
-				AppConfig.Instance.SetDownloadFolder(Directory.CreateDirectory(Path.Combine(dir, "downloads")).FullName);
-				if (ResourceData.Instance == null) ResourceData.Initialize();
-				if (XResourceLoader.Instance == null) XResourceLoader.Initialize();
-			}
-		}
-
-		public static string NewTempDir()
-		{
-			return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "nntpapp-d-" + Guid.NewGuid().ToString("N"))).FullName;
-		}
-	}
-
 	public class Par2RepairTests
 	{
 		[Fact]
 		public void RepairRestoresDamagedAndMissingFile()
 		{
-			PartDTestEnv.Init();
-			string dir = PartDTestEnv.NewTempDir();
+			TestEnv.Init();
+			string dir = TestEnv.NewTempDir();
 			Random rnd = new Random(7);
 			byte[] a = new byte[20000], b = new byte[30000];
 			rnd.NextBytes(a);

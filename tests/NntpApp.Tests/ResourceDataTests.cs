@@ -14,39 +14,17 @@ namespace NntpApp.Tests
 	/// </summary>
 	public class ResourceDataTests
 	{
-		static readonly object sync = new object();
-
-		static void Init()
-		{
-			lock (sync)
-			{
-				// The singletons may be set up already by another test class of this run. An empty
-				// config folder makes the newsgroup lists fall back to the resource file.
-				if (AppConfig.Instance == null)
-				{
-					Program.CfgPath = Path.Combine(Path.GetTempPath(), "NntpApp.Tests." + Guid.NewGuid().ToString("N"));
-					Directory.CreateDirectory(Program.CfgPath);
-					PlatformSpecific.Instance = new PlatformSpecificLinux();
-					AppConfig.Initialize(new NntpConfigAccessor());
-				}
-				if (ResourceData.Instance == null)
-					ResourceData.Initialize();
-				if (XResourceLoader.Instance == null)
-					XResourceLoader.Initialize();
-			}
-		}
-
 		[Fact]
 		public void ThemeTemplateFallsBackToThePackedGlobalTemplate()
 		{
-			Init();
+			TestEnv.Init();
 			Assert.NotNull(WebUtil.GetTemplate("page", WebTheme.ThemeVista.Name));
 		}
 
 		[Fact]
 		public void LanguageFileHoldsTheTextsTheCodeLooksUp()
 		{
-			Init();
+			TestEnv.Init();
 			// A missing entry shows the key itself.
 			foreach (WebTheme theme in WebTheme.AllThemes)
 				Assert.NotEqual("theme_" + theme.Name, theme.TranslatedName);
@@ -57,7 +35,7 @@ namespace NntpApp.Tests
 		[Fact]
 		public void DefaultNewsgroupListsComeFromTheResourceFile()
 		{
-			Init();
+			TestEnv.Init();
 			NewsgroupList all = new NewsgroupList("groups.dat", 7);
 			Assert.NotNull(all.Find("alt.binaries.sample.music"));
 

@@ -16,8 +16,8 @@ namespace NntpApp.Tests
 
 		private static string MakeBinDir()
 		{
-			PartDTestEnv.Init();
-			string dir = PartDTestEnv.NewTempDir();
+			TestEnv.Init();
+			string dir = TestEnv.NewTempDir();
 			Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 			return dir;
 		}

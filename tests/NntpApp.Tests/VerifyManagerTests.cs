@@ -19,8 +19,8 @@ namespace NntpApp.Tests
 		[Fact]
 		public void SfvChecksCrc32()
 		{
-			PartDTestEnv.Init();
-			string dir = PartDTestEnv.NewTempDir();
+			TestEnv.Init();
+			string dir = TestEnv.NewTempDir();
 			File.WriteAllText(Path.Combine(dir, "a.txt"), "123456789");
 			File.WriteAllText(Path.Combine(dir, "b.txt"), "123456780");
 
@@ -34,8 +34,8 @@ namespace NntpApp.Tests
 		[Fact]
 		public void Md5ListChecksHash()
 		{
-			PartDTestEnv.Init();
-			string dir = PartDTestEnv.NewTempDir();
+			TestEnv.Init();
+			string dir = TestEnv.NewTempDir();
 			File.WriteAllText(Path.Combine(dir, "a.txt"), "123456789");
 			File.WriteAllText(Path.Combine(dir, "b.txt"), "123456780");
 

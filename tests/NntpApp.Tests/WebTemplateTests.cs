@@ -16,35 +16,8 @@ namespace NntpApp.Tests
 	/// The template engine of the web interface, and a page served by ZalraDorServlet through the
 	/// httpd classes. Shares the AppConfig singleton with other tests of this collection.
 	/// </summary>
-	[Collection("AppConfig")]
 	public class WebTemplateTests
 	{
-		static readonly object sync = new object();
-
-		static void Init()
-		{
-			lock (sync)
-			{
-				if (StringUtil.IsEmpty(Program.CfgPath))
-				{
-					Program.CfgPath = Path.Combine(Path.GetTempPath(), "NntpApp.Tests." + Guid.NewGuid().ToString("N"));
-					Directory.CreateDirectory(Program.CfgPath);
-				}
-				if (nntp.server.Partner.Instance == null)
-					ZalraDorPartner.InitPartner('u', string.Empty);
-				if (PlatformSpecific.Instance == null)
-					PlatformSpecific.Instance = new PlatformSpecificLinux();
-				if (AppConfig.Instance == null)
-					AppConfig.Initialize(new NntpConfigAccessor());
-				if (AccountManager.Instance == null)
-					AccountManager.Instance = new AccountManager();
-				if (ResourceData.Instance == null)
-					ResourceData.Initialize();
-				if (XResourceLoader.Instance == null)
-					XResourceLoader.Initialize();
-			}
-		}
-
 		static string Render(WebElement element, Action<WebContext> setVariables)
 		{
 			MemoryStream stream = new MemoryStream();
@@ -61,7 +34,7 @@ namespace NntpApp.Tests
 		[Fact]
 		public void BlocksPrintTheirVariablesEscapedOrRawAndUnsetOnesAsNothing()
 		{
-			Init();
+			TestEnv.Init();
 			Template template = TemplateParser.ParseString(
 				"comment outside blocks\n{{block Main}}<p>{{title}}|{{html}}|{{missing}}|{{count}}|{{inner}}</p>{{end}}\n" +
 				"{{block Inner}}<i>{{title}}</i>{{end}}", WebTheme.ThemeVista.Name);
@@ -82,14 +55,14 @@ namespace NntpApp.Tests
 		[Fact]
 		public void BrokenTemplateGivesNull()
 		{
-			Init();
+			TestEnv.Init();
 			Assert.Null(TemplateParser.ParseString("{{block Main}}<p>{{title}}</p>", WebTheme.ThemeVista.Name));
 		}
 
 		[Fact]
 		public void ClearOutputDropsWhatWasWrittenBeforeTheFlush()
 		{
-			Init();
+			TestEnv.Init();
 			string html = Render(new TemplateElementText("<p>error page</p>"), ctx =>
 			{
 				ctx.Write("<p>half a page</p>");
@@ -138,7 +111,7 @@ namespace NntpApp.Tests
 		[Fact]
 		public void LoginPageIsServedWithItsForm()
 		{
-			Init();
+			TestEnv.Init();
 			string response = Serve("GET /login?r=/search HTTP/1.0\r\nHost: 127.0.0.1\r\n\r\n");
 
 			Assert.StartsWith("HTTP/1.1 200", response);

@@ -30,7 +30,7 @@ namespace NntpApp.Tests
 		{
 			byte[] data = new byte[1000];
 			for (int i = 0; i < data.Length; i++) data[i] = (byte)(i * 7);   // all byte values, also the escaped ones
-			string src = Path.Combine(PartDTestEnv.NewTempDir(), "data.bin");
+			string src = Path.Combine(TestEnv.NewTempDir(), "data.bin");
 			File.WriteAllBytes(src, data);
 			YEncEncoder enc = new YEncEncoder(src);
 			enc.SetLinesPerPart(3);
