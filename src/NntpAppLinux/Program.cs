@@ -28,17 +28,15 @@ namespace NntpAppLinux
 				NntpApp.nntp.ZalraDorPartner.InitPartner('u', string.Empty);
 
 				NntpApp.Program.CfgPath = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), NntpApp.nntp.server.Partner.Instance.GetAppNameLink())).FullName;
-				// The log file sits inside CfgPath, which may not exist until the check below
-				// creates it.
+				// The log file sits inside CfgPath, so the folder is created first.
+				if (!Directory.Exists(NntpApp.Program.CfgPath))
+					Directory.CreateDirectory(NntpApp.Program.CfgPath);
 				NntpApp.nntp.AppLog.Writers.Add(new NntpApp.nntp.AppLogWriterToFile(Path.Combine(NntpApp.Program.CfgPath, "log.txt")));
 				PlatformSpecific.Instance = new PlatformSpecificLinux();
 
 				NntpApp.nntp.AppConfig.Initialize(new NntpApp.nntp.NntpConfigAccessor());
 				NntpApp.nntp.LinkFactory.Instance = new ZalraDor.nntp.LinkFactoryZalraDor();
 
-
-				if (!Directory.Exists(NntpApp.Program.CfgPath))
-					Directory.CreateDirectory(NntpApp.Program.CfgPath);
 
 				string language = NntpApp.nntp.AppConfig.Instance.GetLanguage();
 				// Falls back to en-US when no language is configured.
@@ -80,6 +78,8 @@ namespace NntpAppLinux
 					}),
 					new ThreadStart(() => NntpApp.util.DeleteEmptyFoldersThread.Instance.Init()),
 					new ThreadStart(() => NntpApp.web.WebServer.Instance.Init()),
+					new ThreadStart(() => NntpApp.nntp.api.APIServer.Instance.Init()),
+					new ThreadStart(() => NntpApp.nntp.DownloadHistory.Instance.Init()),
 					new ThreadStart(() => NntpApp.nntp.AccountStatusUpdater.Instance.Start()),
           new ThreadStart(() => NntpApp.nntp.server.ServerStatus.Initialize()));
 
