@@ -1,6 +1,6 @@
 // Stand-in for the maker's RPC server: the exe's entry point, a thin wrapper around ZalraDorServer.
 //   mono ZalraDorServer.exe [--settings FILE] [--set key=value]...   serve until stopped
-//   mono ZalraDorServer.exe --write-mappings CFGPATH                  point the client at localhost
+//   mono ZalraDorServer.exe [--set host=ADDR] --write-mappings CFGPATH    point the client at this server
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,6 +22,7 @@ namespace ZalraDorStub
 		{
 			string settingsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "zalrador.conf");
 			List<string> overrides = new List<string>();
+			string mappingsPath = null;
 
 			for (int i = 0; i < args.Length; i++)
 			{
@@ -34,8 +35,8 @@ namespace ZalraDorStub
 						overrides.Add(args[++i]);
 						break;
 					case "--write-mappings":
-						WriteMappings(args[++i]);
-						return 0;
+						mappingsPath = args[++i];
+						break;
 					default:
 						Console.Error.WriteLine("usage: ZalraDorServer.exe [--settings FILE] [--set key=value]... | --write-mappings CFGPATH");
 						return 2;
@@ -45,6 +46,11 @@ namespace ZalraDorStub
 			ServerSettings settings = ServerSettings.Load(settingsPath);
 			foreach (string line in overrides)
 				settings.Set(line);
+			if (mappingsPath != null)
+			{
+				WriteMappings(mappingsPath, settings.Host == "127.0.0.1" ? "localhost" : settings.Host);
+				return 0;
+			}
 
 			ZalraDorServer server = new ZalraDorServer(settings);
 			server.Start();
@@ -56,7 +62,7 @@ namespace ZalraDorStub
 		/// Writes CFGPATH/servermappings.txt in UrlMapping's BinaryWriter format (Int32 version 1,
 		/// then true, key, value for each entry, then false), keeping entries of other keys.
 		/// </summary>
-		private static void WriteMappings(string cfgPath)
+		private static void WriteMappings(string cfgPath, string host)
 		{
 			string path = Path.Combine(cfgPath, "servermappings.txt");
 			Dictionary<string, string> mappings = new Dictionary<string, string>();
@@ -73,7 +79,7 @@ namespace ZalraDorStub
 				}
 			}
 			foreach (string key in ServerKeys)
-				mappings[key] = "localhost";
+				mappings[key] = host;
 
 			Directory.CreateDirectory(cfgPath);
 			using (BinaryWriter w = new BinaryWriter(File.Create(path)))

@@ -10,6 +10,7 @@ namespace ZalraDorStub
 	/// </summary>
 	public class ServerSettings
 	{
+		public string Host = "127.0.0.1";
 		public int Port = 443;
 		public string NntpHost = "127.0.0.1";
 		public int NntpPort = 119;
@@ -53,6 +54,7 @@ namespace ZalraDorStub
 
 			switch (key)
 			{
+				case "host": Host = value; break;
 				case "port": Port = int.Parse(value); break;
 				case "nntp.host": NntpHost = value; break;
 				case "nntp.port": NntpPort = int.Parse(value); break;

@@ -49,7 +49,7 @@ namespace ZalraDorStub
 		public void Start()
 		{
 			LoadOrCreateKey();
-			listener = new TcpListener(IPAddress.Loopback, Settings.Port);
+			listener = new TcpListener(IPAddress.Parse(Settings.Host), Settings.Port);
 			// a test may start the server again at once on the same port
 			listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 			listener.Start();
