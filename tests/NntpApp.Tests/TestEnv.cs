@@ -3,6 +3,7 @@ using System.IO;
 using NntpApp.nntp;
 using NntpApp.util;
 using Xunit;
+using ZalraDorStub;
 
 // The program's singletons (AppConfig, ResourceData, ...) are process-wide: tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -35,6 +36,36 @@ namespace NntpApp.Tests
 				XResourceLoader.Initialize();
 			}
 		}
+
+		/// <summary>
+		/// The RPC stand-in, started once in this process on a loopback address of its own (so that
+		/// a stand-in started by hand on 127.0.0.1 does not collide), and the program's server
+		/// mappings pointed at it, as servermappings.txt does for the running program. It indexes
+		/// the local INN that .ci/run sets up.
+		/// </summary>
+		public static ZalraDorServer StandIn
+		{
+			get
+			{
+				lock (sync)
+				{
+					if (standIn == null)
+					{
+						Init();
+						ServerSettings settings = ServerSettings.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "zalrador.conf"));
+						settings.Set("host = " + StandInHost);
+						standIn = new ZalraDorServer(settings);
+						standIn.Start();
+						ZalraDorSettings.Initialize();
+						foreach (string key in new string[] { "searchserver", "editserver", "chatserver", "pixserver", "uploadserver", "updateserver" })
+							UrlMapping.Instance.OverrideServerAddress(key, StandInHost);
+					}
+					return standIn;
+				}
+			}
+		}
+		private static ZalraDorServer standIn;
+		public const string StandInHost = "127.0.0.5";
 
 		public static string NewTempDir()
 		{
