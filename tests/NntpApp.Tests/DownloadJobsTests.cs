@@ -205,8 +205,15 @@ namespace NntpApp.Tests
 		/// </summary>
 		private static void StartServices()
 		{
+			AppLog.Writers.Add(new AppLogWriterToFile("/tmp/h10/testlog.txt"));
 			LinkFactory.Instance = new ZalraDor.nntp.LinkFactoryZalraDor();
+			// unrar is run from PATH: the stubs/ wrapper over unrar-free, as the program is started
+			string unrar = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/unrar"));
+			Environment.SetEnvironmentVariable("PATH", unrar + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 			AppConfig.Instance.SetLogin("sample", "sample-pass");
+			// signed in as the login page does it, before the services' threads make their own calls
+			using (RpcClient client = new RpcClient())
+				Assert.Equal(RpcClient.TestResultEnum.Success, client.Test());
 			TaskManager.Initialize();
 			TaskDownloadScheduler.Initialize();
 			NewsServerList.Initialize();
@@ -216,6 +223,15 @@ namespace NntpApp.Tests
 			DownloadHistory.Instance.Init();
 			AccountStatusUpdater.Instance.Start();
 			ServerStatus.Initialize();
+		}
+
+		/// <summary>
+		/// The stand-in's account paid from now on, and the program told to ask for its status.
+		/// </summary>
+		public static void MarkPaid()
+		{
+			TestEnv.StandIn.MarkPaid("sample");
+			AccountStatusUpdater.Instance.UpdateStatusNow();
 		}
 
 		/// <summary>
