@@ -27,52 +27,55 @@ namespace NntpApp.Tests
 		public void CheckedFilesAreDownloadedIntoTheirNewsgroupFolders()
 		{
 			WebJobs.Init();
-			string rar = WebJobs.FileID("alt.binaries.sample", "sample-archive.part2.rar");
+			string bin = WebJobs.FileID("alt.binaries.sample", "sample-data.bin");
 			string png = WebJobs.FileID("alt.binaries.sample.pictures", "sample-picture.png");
 
 			// as the toolbar posts the checked boxes; an ID that does not exist is passed over
-			WebJobs.Page("/newsgroup/alt.binaries.sample?view=files", "cmd=article.download&ID=" + rar + "&ID=u1&ID=" + png);
+			WebJobs.Page("/newsgroup/alt.binaries.sample?view=files", "cmd=article.download&ID=" + bin + "&ID=u1&ID=" + png);
 
-			string rarPath = Path.Combine(WebJobs.GroupFolder("alt.binaries.sample"), "sample-archive.part2.rar");
+			string binPath = Path.Combine(WebJobs.GroupFolder("alt.binaries.sample"), "sample-data.bin");
 			string pngPath = Path.Combine(WebJobs.GroupFolder("alt.binaries.sample.pictures"), "sample-picture.png");
-			Assert.True(WebJobs.WaitFor(() => File.Exists(rarPath) && File.Exists(pngPath), 60));
-			// two yEnc parts joined, CRCs checked
-			Assert.Equal(300075, new FileInfo(rarPath).Length);
+			Assert.True(WebJobs.WaitFor(() => File.Exists(binPath) && File.Exists(pngPath), 60));
+			// three yEnc parts joined, CRCs checked
+			Assert.Equal(600000, new FileInfo(binPath).Length);
 			Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(pngPath).Take(4));
-			Assert.True(WebJobs.WaitFor(() => WebNntpUtil.FindArticleByID(rar).DownloadFile == rarPath, 10));
+			Assert.True(WebJobs.WaitFor(() => WebNntpUtil.FindArticleByID(bin).DownloadFile == binPath, 10));
 		}
 
 		[Fact]
 		public void AMissingPartGivesTheIncompleteName()
 		{
 			WebJobs.Init();
-			ServerArticle article = (ServerArticle)WebNntpUtil.FindArticleByID(WebJobs.FileID("alt.binaries.sample", "sample-data.bin"));
-			Assert.Equal(3, article.CountParts());
+			ServerArticle article = (ServerArticle)WebNntpUtil.FindArticleByID(WebJobs.FileID("alt.binaries.sample", "sample-archive.part2.rar"));
+			Assert.Equal(2, article.CountParts());
 			// the same file as the server would list it with its part 2 expired
-			ServerArticle expired = new ServerArticle { FileID = article.FileID, TotalParts = 3, Subject = article.Subject,
+			ServerArticle expired = new ServerArticle { FileID = article.FileID, TotalParts = 2, Subject = article.Subject,
 				Newsgroup = article.Newsgroup, Size = article.Size, Author = article.Author, Date = article.Date };
 			List<ServerPart> parts = new List<ServerPart>();
-			foreach (int i in new int[] { 1, 3 })
+			foreach (int i in new int[] { 1 })
 				parts.Add(new ServerPart { PartNum = i, MessageID = article.GetPart(i).MessageID, Size = (int)article.GetPart(i).Size });
 			expired.InitMessageIDs(parts);
 
-			new TaskDownload(null, null, null, new List<Article> { expired }, false).Run();
+			// forced, as the wizard test may have downloaded the set already
+			new TaskDownload(null, null, null, new List<Article> { expired }, true).Run();
 
-			string path = Path.Combine(WebJobs.GroupFolder("alt.binaries.sample"), "sample-data.(incomplete).bin");
+			string path = Path.Combine(WebJobs.GroupFolder("alt.binaries.sample"), "sample-archive.part2.(incomplete).rar");
 			Assert.True(WebJobs.WaitFor(() => File.Exists(path), 60));
-			Assert.False(File.Exists(Path.Combine(WebJobs.GroupFolder("alt.binaries.sample"), "sample-data.bin")));
+			Assert.False(File.Exists(Path.Combine(WebJobs.GroupFolder("alt.binaries.sample"), "sample-archive.part2.rar")));
 		}
 
 		[Fact]
 		public void TransferListMovesCancelsAndResumesQueuedDownloads()
 		{
 			WebJobs.Init();
-			string vol00 = WebJobs.FileID("alt.binaries.sample", "sample-archive.vol00+08.par2");
-			string vol08 = WebJobs.FileID("alt.binaries.sample", "sample-archive.vol08+10.par2");
+			List<Article> vols = WebNntpUtil.FindArticlesByID(new List<string> {
+				WebJobs.FileID("alt.binaries.sample", "sample-archive.vol00+08.par2"),
+				WebJobs.FileID("alt.binaries.sample", "sample-archive.vol08+10.par2") });
 			WebJobs.Page("/cmd/pause_on?r=/transferlist");
 			try
 			{
-				WebJobs.Page("/newsgroup/alt.binaries.sample?view=files", "cmd=article.download&ID=" + vol00 + "&ID=" + vol08);
+				// forced, as the wizard test may have fetched these par2 files already
+				new TaskDownload(null, null, null, vols, true).Run();
 				string list = null;
 				// the servlet hands the download on to a pool thread
 				Assert.True(WebJobs.WaitFor(() => TaskIDs(list = WebJobs.Page("/transferlist")).Count == 2, 20));
@@ -205,7 +208,6 @@ namespace NntpApp.Tests
 		/// </summary>
 		private static void StartServices()
 		{
-			AppLog.Writers.Add(new AppLogWriterToFile("/tmp/h10/testlog.txt"));
 			LinkFactory.Instance = new ZalraDor.nntp.LinkFactoryZalraDor();
 			// unrar is run from PATH: the stubs/ wrapper over unrar-free, as the program is started
 			string unrar = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/unrar"));
@@ -217,6 +219,9 @@ namespace NntpApp.Tests
 			TaskManager.Initialize();
 			TaskDownloadScheduler.Initialize();
 			NewsServerList.Initialize();
+			// (one RPC call after the other: a server_list call beside account_status's now and then
+			// fails with "Login failed" and is retried only a minute later)
+			Assert.True(WaitFor(() => NewsServerList.Instance.GetList(false, false, false).Count > 0, 30));
 			ArticleStatusStore.Initialize(new ArticleStatusStore(Program.CfgPath, true));
 			AutoDownloadManager.Create();
 			AutoDownloadManager.Instance.Initialize();

@@ -45,7 +45,15 @@ namespace NntpApp.Tests
 			WebJobs.Page("/wizard", "cmd=restart&ID=" + task);
 
 			string result = Path.Combine(folder, "wizard", "sample-archive");
-			Assert.True(WebJobs.WaitFor(() => WebJobs.Page("/wizard").Contains(">Finished<"), 180));
+			try
+			{
+				Assert.True(WebJobs.WaitFor(() => WebJobs.Page("/wizard").Contains(">Finished<"), 180));
+			}
+			finally
+			{
+				// a paid account is unlimited: the config of the other tests stays as it was
+				AppConfig.Instance.SetUnlimitedAccount(false);
+			}
 			Assert.Equal(700000, new FileInfo(Path.Combine(result, "sample-video.avi")).Length);
 			Assert.Equal(41, new FileInfo(Path.Combine(result, "sample-archive.txt")).Length);
 			Assert.Empty(Directory.GetFiles(folder, "*.rar", SearchOption.AllDirectories));
