@@ -17,8 +17,9 @@ namespace NntpApp.Tests
 		public void WizardWaitsWhileUnpaidThenDownloadsAndUnpacksTheArchive()
 		{
 			WebJobs.Init();
-			// a download folder of its own (as the settings page changes it), so that files other
-			// tests downloaded are not found by the wizard's scan
+			// a download folder of its own (as the settings page changes it), and the files other
+			// tests downloaded removed, so that the wizard has to download the set
+			Directory.Delete(AppConfig.Instance.GetDownloadFolder(), true);
 			string folder = TestEnv.NewTempDir();
 			AppConfig.Instance.SetDownloadFolder(folder);
 			AppEvents.FireDownloadFolderChanged(DownloadFolderMessage.DownloadFolderPathChanged);
