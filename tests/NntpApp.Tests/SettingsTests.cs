@@ -1,0 +1,74 @@
+using System;
+using NntpApp.nntp;
+using NntpApp.nntp.proxy;
+using Xunit;
+
+namespace NntpApp.Tests
+{
+	/// <summary>
+	/// Job 13: /settings?page=... saved through the program's web server.
+	/// </summary>
+	public class SettingsTests
+	{
+		[Fact]
+		public void SavedSettingsReachTheConfigAndWhatActsOnThem()
+		{
+			string folder = TestEnv.NewTempDir();
+			string reply = TestWeb.Post("/settings?page=download", "save=Save&folder=" + Uri.EscapeDataString(folder)
+				+ "&checkBoxLimitSpeed=on&speedLimitValue=300&speedLimitUnit=1&connections=3");
+			Assert.Contains("class=\"info\"", reply);
+			Assert.Equal(folder, AppConfig.Instance.GetDownloadFolder());
+			Assert.Equal(3, Settings.MaxConnections);
+			Assert.True(SpeedLimitController.Instance.IsEnabled());
+
+			TestWeb.Post("/settings?page=download", "save=Save&speedLimitValue=300&speedLimitUnit=1&connections=5");
+			Assert.False(SpeedLimitController.Instance.IsEnabled());
+			Assert.Equal(5, AppConfig.Instance.GetNntpConnections());
+
+			reply = TestWeb.Post("/settings?page=proxyserver", "save=Save&proxytype=http&server=127.0.0.1&port=3128");
+			Assert.Contains("class=\"info\"", reply);
+			Assert.Equal(ProxyType.Http, SocketFactory.Instance.ProxyConfig.ProxyType);
+			Assert.Equal(3128, SocketFactory.Instance.ProxyConfig.ProxyPort);
+			TestWeb.Post("/settings?page=proxyserver", "save=Save&proxytype=proxy_none&server=&port=1080");
+			Assert.Equal(ProxyType.NoProxy, SocketFactory.Instance.ProxyConfig.ProxyType);
+
+			reply = TestWeb.Post("/settings?page=misc", "save=Save&thumbsPerPage=24");
+			Assert.Equal(24, AppConfig.Instance.GetThumbnailsPerPageWeb());
+			Assert.False(AppConfig.Instance.GetUseRecycleBin());
+
+			// The nickname goes to the chat server over RPC (chat_setnickname) on a thread of its own.
+			reply = TestWeb.Post("/settings?page=chat", "save=Save&nickname=Settler");
+			Assert.Contains("class=\"info\"", reply);
+			Assert.Equal("Settler", AppConfig.Instance.GetString("Chat.Nickname"));
+			for (int i = 0; i < 100 && !TestEnv.StandIn.Nicknames.ContainsKey("settler"); i++) System.Threading.Thread.Sleep(100);
+			Assert.Equal("sample", TestEnv.StandIn.Nicknames["settler"]);
+
+			// The web server restarts on the new port.
+			int oldPort = TestWeb.Port;
+			int newPort = TestWeb.FreePort();
+			reply = TestWeb.Post("/settings?page=web", "save=Save&enableServer=on&port=" + newPort + "&theme=1");
+			Assert.Contains("Location: /settings?page=web&saved", reply);
+			Assert.Contains("The settings have been saved.", TestWeb.Get(TestWeb.WaitForPort(newPort), "/settings?page=web&saved"));
+			Assert.Equal(newPort, AppConfig.Instance.GetWebserverPort());
+		}
+
+		[Fact]
+		public void RejectedValuesShowTheErrorBlock()
+		{
+			string reply = TestWeb.Post("/settings?page=proxyserver", "save=Save&proxytype=proxy5&server=&port=1080");
+			Assert.Contains("<p class=\"error\">", reply);
+			Assert.DoesNotContain("class=\"info\"", reply);
+			TestWeb.Post("/settings?page=proxyserver", "save=Save&proxytype=proxy_none&server=&port=1080");
+
+			string before = NntpApp.nntp.chat.ChatUtil.GetNickname();
+			reply = TestWeb.Post("/settings?page=chat", "save=Save&nickname=" + Uri.EscapeDataString("the admin"));
+			Assert.Contains("<p class=\"error\">", reply);
+			Assert.Equal(before, NntpApp.nntp.chat.ChatUtil.GetNickname());
+
+			// An out-of-range port keeps the current one.
+			int port = TestWeb.Port;
+			TestWeb.Post("/settings?page=web", "save=Save&enableServer=on&port=70000&theme=1");
+			Assert.Equal(port, AppConfig.Instance.GetWebserverPort());
+		}
+	}
+}
