@@ -40,6 +40,7 @@ namespace NntpApp.Tests
 						TestEnv.StandIn.ToString();
 						AppConfig.Instance.SetLogin("sample", "sample-pass");
 						if (NewsServerList.Instance == null) NewsServerList.Initialize();
+						LinkFactory.Instance = new ZalraDor.nntp.LinkFactoryZalraDor();
 						AppConfig.Instance.SetWebserverPort(FreePort());
 						StartWebServer();
 					}
