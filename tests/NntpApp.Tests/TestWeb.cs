@@ -41,6 +41,7 @@ namespace NntpApp.Tests
 						AppConfig.Instance.SetLogin("sample", "sample-pass");
 						if (NewsServerList.Instance == null) NewsServerList.Initialize();
 						LinkFactory.Instance = new ZalraDor.nntp.LinkFactoryZalraDor();
+						if (NntpApp.nntp.server.ServerStatus.Instance == null) NntpApp.nntp.server.ServerStatus.Initialize();
 						AppConfig.Instance.SetWebserverPort(FreePort());
 						StartWebServer();
 					}
