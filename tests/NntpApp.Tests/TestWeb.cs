@@ -39,6 +39,9 @@ namespace NntpApp.Tests
 						started = true;
 						TestEnv.StandIn.ToString();
 						AppConfig.Instance.SetLogin("sample", "sample-pass");
+						// One call first: it fetches the RPC public key, which concurrent first calls
+						// could otherwise see half set.
+						using (new NntpApp.nntp.server.RpcClient()) { }
 						if (NewsServerList.Instance == null) NewsServerList.Initialize();
 						LinkFactory.Instance = new ZalraDor.nntp.LinkFactoryZalraDor();
 						if (NntpApp.nntp.server.ServerStatus.Instance == null) NntpApp.nntp.server.ServerStatus.Initialize();
