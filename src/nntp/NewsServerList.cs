@@ -40,6 +40,8 @@ namespace NntpApp.nntp
 		{
 			Instance = AppEvents.InitSingleton(new NewsServerList());
 			AppEvents.AccountChanged += Instance.Reload;
+			// The download settings page saves the SSL choice and then fires this.
+			AppEvents.DownloadFolderChanged += message => { if (message == DownloadFolderMessage.DownloadFolderPathChanged) Instance.Reload(); };
 			ThreadUtil.StartThread("NewsServerList", Instance.Run);
 		}
 

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Threading;
 using NntpApp.nntp;
 using NntpApp.nntp.proxy;
 using Xunit;
@@ -10,18 +12,34 @@ namespace NntpApp.Tests
 	/// </summary>
 	public class SettingsTests
 	{
+		static int NewsServerPort(int expected)
+		{
+			int port = 0;
+			for (int i = 0; i < 100 && port != expected; i++)
+			{
+				Thread.Sleep(100);
+				List<NewsServer> servers = NewsServerList.Instance.GetList(false, false, false);
+				if (servers.Count > 0) port = servers[0].GetConfig().Port;
+			}
+			return port;
+		}
+
 		[Fact]
 		public void SavedSettingsReachTheConfigAndWhatActsOnThem()
 		{
 			string folder = TestEnv.NewTempDir();
 			string reply = TestWeb.Post("/settings?page=download", "save=Save&folder=" + Uri.EscapeDataString(folder)
-				+ "&checkBoxLimitSpeed=on&speedLimitValue=300&speedLimitUnit=1&connections=3");
+				+ "&checkBoxEnableSSL=on&checkBoxLimitSpeed=on&speedLimitValue=300&speedLimitUnit=1&connections=3");
 			Assert.Contains("class=\"info\"", reply);
 			Assert.Equal(folder, AppConfig.Instance.GetDownloadFolder());
 			Assert.Equal(3, Settings.MaxConnections);
 			Assert.True(SpeedLimitController.Instance.IsEnabled());
 
-			TestWeb.Post("/settings?page=download", "save=Save&speedLimitValue=300&speedLimitUnit=1&connections=5");
+			// The news server list is fetched again, with the TLS address of the server.
+			Assert.Equal(563, NewsServerPort(563));
+
+			TestWeb.Post("/settings?page=download", "save=Save&folder=" + Uri.EscapeDataString(folder) + "&speedLimitValue=300&speedLimitUnit=1&connections=5");
+			Assert.Equal(119, NewsServerPort(119));
 			Assert.False(SpeedLimitController.Instance.IsEnabled());
 			Assert.Equal(5, AppConfig.Instance.GetNntpConnections());
 
@@ -40,7 +58,7 @@ namespace NntpApp.Tests
 			reply = TestWeb.Post("/settings?page=chat", "save=Save&nickname=Settler");
 			Assert.Contains("class=\"info\"", reply);
 			Assert.Equal("Settler", AppConfig.Instance.GetString("Chat.Nickname"));
-			for (int i = 0; i < 100 && !TestEnv.StandIn.Nicknames.ContainsKey("settler"); i++) System.Threading.Thread.Sleep(100);
+			for (int i = 0; i < 100 && !TestEnv.StandIn.Nicknames.ContainsKey("settler"); i++) Thread.Sleep(100);
 			Assert.Equal("sample", TestEnv.StandIn.Nicknames["settler"]);
 
 			// The web server restarts on the new port.
