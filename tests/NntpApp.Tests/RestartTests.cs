@@ -50,7 +50,7 @@ namespace NntpApp.Tests
 		}
 
 		[Fact]
-		public void ConfigCategoriesAndQueuedDownloadsComeBackAfterARestart()
+		public void ConfigCategoriesArticleStatesAndQueuedDownloadsComeBackAfterARestart()
 		{
 			TestEnv.StandIn.ToString();
 			string home = TestEnv.NewTempDir();
@@ -66,9 +66,14 @@ namespace NntpApp.Tests
 			{
 				int port = int.Parse(web[0]);
 				Send(port, "POST", "/login", "username=sample&password=sample-pass&r=%2F");
-				Send(port, "GET", "/cmd/pause_on", null);
 				Send(port, "POST", "/settings?page=misc", "save=Save&thumbsPerPage=17");
 				Send(port, "POST", "/settings?page=download", "save=Save&folder=" + Uri.EscapeDataString(downloads) + "&speedLimitValue=0&connections=5");
+				string picture = Regex.Match(Send(port, "GET", "/newsgroup/alt.binaries.sample.pictures?view=files", null), "value=\"(u\\d+)\"").Groups[1].Value;
+				Send(port, "GET", "/transferlist?cmd=article.download&ID=" + picture, null);
+				for (int i = 0; i < 300 && Directory.GetFiles(downloads, "*", SearchOption.AllDirectories).Length == 0; i++) Thread.Sleep(100);
+				Assert.NotEmpty(Directory.GetFiles(downloads, "*", SearchOption.AllDirectories));
+				foreach (string file in Directory.GetFiles(downloads, "*", SearchOption.AllDirectories)) File.Delete(file);
+				Send(port, "GET", "/cmd/pause_on", null);
 				Send(port, "GET", "/newsgroup_manager?cmd=new_category", null);
 				string files = Send(port, "GET", "/newsgroup/alt.binaries.sample.music?view=files", null);
 				string id = Regex.Match(files, "value=\"(u\\d+)\"").Groups[1].Value;
@@ -81,6 +86,8 @@ namespace NntpApp.Tests
 				port = int.Parse(web[0]);
 				Assert.Contains("value=\"17\"", Send(port, "GET", "/settings?page=misc", null));
 				Assert.Contains(">New category<", Send(port, "GET", "/newsgroup_manager", null));
+				// The article state: the picture of the first run is shown as downloaded.
+				Assert.Matches("value=\"" + picture + "\".{0,200}/downloaded\\.png", Send(port, "GET", "/newsgroup/alt.binaries.sample.pictures?view=files", null));
 				// The download queue is back; not paused any more (pausing lasts one run), it completes.
 				for (int i = 0; i < 300 && Directory.GetFiles(downloads, "*", SearchOption.AllDirectories).Length == 0; i++) Thread.Sleep(100);
 				Assert.NotEmpty(Directory.GetFiles(downloads, "*", SearchOption.AllDirectories));
