@@ -50,9 +50,11 @@ namespace NntpApp.Tests
 			TestWeb.Post("/settings?page=proxyserver", "save=Save&proxytype=proxy_none&server=&port=1080");
 			Assert.Equal(ProxyType.NoProxy, SocketFactory.Instance.ProxyConfig.ProxyType);
 
-			reply = TestWeb.Post("/settings?page=misc", "save=Save&thumbsPerPage=24");
+			// Unchecked boxes are saved as off.
+			reply = TestWeb.Post("/settings?page=misc", "save=Save&thumbsPerPage=24&checkBoxRecycleBin=on&checkBoxDLWizardUnrar=on&checkBoxFlatrateOptional=on");
 			Assert.Equal(24, AppConfig.Instance.GetThumbnailsPerPageWeb());
-			Assert.False(AppConfig.Instance.GetUseRecycleBin());
+			Assert.False(AppConfig.Instance.GetFilterErotic());
+			Assert.True(AppConfig.Instance.GetFlatrateOptional());
 
 			// The nickname goes to the chat server over RPC (chat_setnickname) on a thread of its own.
 			reply = TestWeb.Post("/settings?page=chat", "save=Save&nickname=Settler");

@@ -26,6 +26,7 @@ namespace NntpApp.Tests
 		[Fact]
 		public void ResourcesLinksAndRedirectsLeadWhereTheyName()
 		{
+			TestWeb.Port.ToString();
 			Assert.Contains("Content-Type: text/css", TestWeb.Get("/res/" + WebTheme.Current.ID + "/style.css"));
 			Assert.StartsWith("HTTP/1.1 404", TestWeb.Get("/res/99/style.css"));
 			Assert.StartsWith("HTTP/1.1 404", TestWeb.Get("/res/" + WebTheme.Current.ID + "/missing.css"));
