@@ -59,7 +59,7 @@ namespace ZalraDorStub
 			acceptThread.Start();
 			// the first index run, so the first call finds it ready
 			ThreadPool.QueueUserWorkItem(delegate { Index.RefreshIfStale(); });
-			Console.WriteLine("ZalraDor stand-in listening on 127.0.0.1:" + Settings.Port);
+			Console.WriteLine("ZalraDor stand-in listening on " + Settings.Host + ":" + Settings.Port);
 		}
 
 		public void Stop()
