@@ -1,0 +1,44 @@
+using System.Threading;
+using NntpApp.nntp;
+using NntpApp.nntp.server;
+using Xunit;
+
+namespace NntpApp.Tests
+{
+	/// <summary>
+	/// Sign-in and billing against the RPC stand-in, as the login page and the status thread use them.
+	/// </summary>
+	public class AccountStatusTests
+	{
+		public AccountStatusTests()
+		{
+			TestEnv.StandIn.ToString();
+		}
+
+		[Fact]
+		public void SignInSucceedsAndUnpaidStatusReachesAccountStatusUpdater()
+		{
+			// As ViewLogin stores the account before it tests it (get_publickey, then test).
+			AppConfig.Instance.SetLogin("sample", "sample-pass");
+			using (RpcClient client = new RpcClient())
+				Assert.Equal(RpcClient.TestResultEnum.Success, client.Test());
+
+			long firedBytesLeft = -1;
+			AccountStatusEnum fired = AccountStatusEnum.OK;
+			AppEvents.AccountStatusChanged += (status, bytesLeft, canRename) => { fired = status; firedBytesLeft = bytesLeft; };
+			// The status thread as Main starts it, woken as an account change wakes it.
+			AccountStatusUpdater.Instance.Start();
+			AccountStatusUpdater.Instance.UpdateStatusNow();
+			Account account = AccountManager.Instance.MainAccount;
+			string limitText = AccountStatusUpdater.resources["download_limit"];
+			for (int i = 0; i < 100 && account.AccountStatusText != limitText; i++)
+				Thread.Sleep(200);
+
+			Assert.Equal(limitText, account.AccountStatusText);
+			Assert.Equal(AccountStatusEnum.DownloadLimit, fired);
+			Assert.Equal(0, firedBytesLeft);
+			Assert.True(account.DownloadLimitReached);
+			Assert.False(Program.UploadAllowed);
+		}
+	}
+}
