@@ -588,6 +588,7 @@ namespace NntpApp.nntp
 			AccountManager.Instance.MainAccount.Password = PlatformSpecific.Instance.GetPassword();
 			AccountManager.Instance.MainAccount.SetPublicKey(this.PublicKey);
 			AccountManager.Instance.MainAccount.AccountStatusUpdated = DateTime.MinValue;
+			AppEvents.FireAccountChanged();
 		}
 
 

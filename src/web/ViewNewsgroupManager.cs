@@ -272,7 +272,8 @@ namespace NntpApp.web
 					Newsgroup newsgroup = NewsgroupList.AllGroups.Find(name);
 					if (newsgroup != null)
 					{
-						NewsgroupList.Subscribed.Add(newsgroup);
+						if (NewsgroupList.Subscribed.Find(name) == null)
+							NewsgroupList.Subscribed.Add(newsgroup);
 						Category.Newsgroups.Add(name);
 					}
 				}

@@ -603,12 +603,19 @@ namespace ZalraDorStub
 			string author = req.GetString();
 			string language = req.GetString();
 			int rating = req.GetInt();
-			req.GetBool();	// also to the chat
+			bool toChat = req.GetBool();
 			int colour = req.GetInt();
 			int ratingImage = req.GetInt();
 			int ratingAudio = req.GetInt();
 			if (filegroup == null)
 				throw new RpcError(6, "Thread not found", true);
+			// the client sends the comment twice: to the edit server, which stores it, and to the
+			// chat server, which only announces it in the chat room
+			if (toChat)
+			{
+				r.Byte(ReplyWriter.ResultOK);
+				return;
+			}
 
 			IndexedComment comment = index.AddComment(filegroup);
 			comment.Text = text;
