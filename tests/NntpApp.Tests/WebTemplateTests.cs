@@ -85,7 +85,7 @@ namespace NntpApp.Tests
 			}
 		}
 
-		static string Serve(string request)
+		internal static string Serve(string request)
 		{
 			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
