@@ -79,6 +79,15 @@ namespace ZalraDorStub
 				paidLogins.Add(login.ToLowerInvariant());
 		}
 
+		/// <summary>
+		/// Undoes MarkPaid, so that a test leaves the account unpaid for the tests after it.
+		/// </summary>
+		public void MarkUnpaid(string login)
+		{
+			lock (paidLogins)
+				paidLogins.Remove(login.ToLowerInvariant());
+		}
+
 		public bool IsPaid(string login)
 		{
 			lock (paidLogins)

@@ -203,7 +203,7 @@ namespace NntpApp.Tests
 		}
 
 		/// <summary>
-		/// Main's init functions. Apart from Init: Mono runs the type initializers of these classes
+		/// Main's init functions (those other tests may have set up already are kept). Apart from Init: Mono runs the type initializers of these classes
 		/// when it compiles the method, and they need the resources that TestEnv loads.
 		/// </summary>
 		private static void StartServices()
@@ -218,25 +218,36 @@ namespace NntpApp.Tests
 				Assert.Equal(RpcClient.TestResultEnum.Success, client.Test());
 			TaskManager.Initialize();
 			TaskDownloadScheduler.Initialize();
-			NewsServerList.Initialize();
+			if (NewsServerList.Instance == null)
+				NewsServerList.Initialize();
 			// (one RPC call after the other: a server_list call beside account_status's now and then
 			// fails with "Login failed" and is retried only a minute later)
 			Assert.True(WaitFor(() => NewsServerList.Instance.GetList(false, false, false).Count > 0, 30));
-			ArticleStatusStore.Initialize(new ArticleStatusStore(Program.CfgPath, true));
+			if (ArticleStatusStore.Instance == null)
+				ArticleStatusStore.Initialize(new ArticleStatusStore(Program.CfgPath, true));
 			AutoDownloadManager.Create();
 			AutoDownloadManager.Instance.Initialize();
 			DownloadHistory.Instance.Init();
 			AccountStatusUpdater.Instance.Start();
-			ServerStatus.Initialize();
+			if (ServerStatus.Instance == null)
+				ServerStatus.Initialize();
 		}
 
 		/// <summary>
-		/// The stand-in's account paid from now on, and the program told to ask for its status.
+		/// The stand-in's account paid or unpaid again, and the program told to ask for its status
+		/// (a paid account is unlimited: unpaid again, the config is set back as the status poll
+		/// only checks again much later).
 		/// </summary>
-		public static void MarkPaid()
+		public static void SetPaid(bool paid)
 		{
-			TestEnv.StandIn.MarkPaid("sample");
+			if (paid)
+				TestEnv.StandIn.MarkPaid("sample");
+			else
+				TestEnv.StandIn.MarkUnpaid("sample");
 			AccountStatusUpdater.Instance.UpdateStatusNow();
+			WaitFor(() => paid ? AccountManager.Instance.MainAccount.IsAccountOK : AccountManager.Instance.MainAccount.DownloadLimitReached, 30);
+			if (!paid)
+				AppConfig.Instance.SetUnlimitedAccount(false);
 		}
 
 		/// <summary>

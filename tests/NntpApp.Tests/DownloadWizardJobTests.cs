@@ -41,19 +41,17 @@ namespace NntpApp.Tests
 				return page.Contains(">Paused<");
 			}, 60));
 
-			WebJobs.MarkPaid();
-			Assert.True(WebJobs.WaitFor(() => AccountManager.Instance.MainAccount.IsAccountOK, 30));
-			WebJobs.Page("/wizard", "cmd=restart&ID=" + task);
-
 			string result = Path.Combine(folder, "wizard", "sample-archive");
+			WebJobs.SetPaid(true);
 			try
 			{
+				Assert.True(AccountManager.Instance.MainAccount.IsAccountOK);
+				WebJobs.Page("/wizard", "cmd=restart&ID=" + task);
 				Assert.True(WebJobs.WaitFor(() => WebJobs.Page("/wizard").Contains(">Finished<"), 180));
 			}
 			finally
 			{
-				// a paid account is unlimited: the config of the other tests stays as it was
-				AppConfig.Instance.SetUnlimitedAccount(false);
+				WebJobs.SetPaid(false);
 			}
 			Assert.Equal(700000, new FileInfo(Path.Combine(result, "sample-video.avi")).Length);
 			Assert.Equal(41, new FileInfo(Path.Combine(result, "sample-archive.txt")).Length);
