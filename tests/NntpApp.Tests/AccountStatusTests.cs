@@ -24,14 +24,14 @@ namespace NntpApp.Tests
 				Assert.Equal(RpcClient.TestResultEnum.Success, client.Test());
 
 			long firedBytesLeft = -1;
-			AccountStatusEnum fired = AccountStatusEnum.OK;
+			AccountStatusEnum? fired = null;
 			AppEvents.AccountStatusChanged += (status, bytesLeft, canRename) => { fired = status; firedBytesLeft = bytesLeft; };
 			// The status thread as Main starts it, woken as an account change wakes it.
 			AccountStatusUpdater.Instance.Start();
 			AccountStatusUpdater.Instance.UpdateStatusNow();
 			Account account = AccountManager.Instance.MainAccount;
 			string limitText = AccountStatusUpdater.resources["download_limit"];
-			for (int i = 0; i < 100 && account.AccountStatusText != limitText; i++)
+			for (int i = 0; i < 100 && (fired == null || account.AccountStatusText != limitText); i++)
 				Thread.Sleep(200);
 
 			Assert.Equal(limitText, account.AccountStatusText);

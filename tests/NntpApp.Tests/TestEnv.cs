@@ -27,6 +27,7 @@ namespace NntpApp.Tests
 				done = true;
 				string dir = NewTempDir();
 				Program.CfgPath = dir;
+				AppLog.Writers.Add(new AppLogWriterToFile(Path.Combine(dir, "log.txt")));
 				ZalraDorPartner.InitPartner('u', string.Empty);
 				PlatformSpecific.Instance = new PlatformSpecificLinux();
 				AppConfig.Initialize(new NntpConfigAccessor());

@@ -10,19 +10,26 @@ namespace NntpApp.Tests
 	/// An "unrar" script first on the PATH prints what the real tool prints, so the parsing of
 	/// its output and error lines is what is checked.
 	/// </summary>
-	public class UnRarExtractFilesTests
+	public class UnRarExtractFilesTests : IDisposable
 	{
-		private static readonly string binDir = MakeBinDir();
+		private readonly string binDir = TestEnv.NewTempDir();
+		private readonly string path = Environment.GetEnvironmentVariable("PATH");
 
-		private static string MakeBinDir()
+		/// <summary>
+		/// The fake is first on the PATH only while this test runs.
+		/// </summary>
+		public UnRarExtractFilesTests()
 		{
 			TestEnv.Init();
-			string dir = TestEnv.NewTempDir();
-			Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-			return dir;
+			Environment.SetEnvironmentVariable("PATH", binDir + Path.PathSeparator + path);
 		}
 
-		private static UnRarExtractFiles FakeUnrar(string stdout, string stderr)
+		public void Dispose()
+		{
+			Environment.SetEnvironmentVariable("PATH", path);
+		}
+
+		private UnRarExtractFiles FakeUnrar(string stdout, string stderr)
 		{
 			string script = Path.Combine(binDir, "unrar");
 			File.WriteAllText(script, "#!/bin/sh\nprintf '" + stdout + "'\nprintf '" + stderr + "' >&2\n");
