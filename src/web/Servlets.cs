@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using NntpApp.nntp;
+using NntpApp.search;
 using NntpApp.util;
 using NntpApp.util.httpd;
 
@@ -119,7 +120,10 @@ namespace NntpApp.web
 
 		private static string GetSearch(string type, Link link)
 		{
-			return "/search?type=" + type + "&q=" + URLEncoding.Encode(link.SearchQuery.SearchText) + "&search";
+			// a file or filegroup search link names the category it searches in
+			SearchQueryNewsgroup query = link.SearchQuery as SearchQueryNewsgroup;
+			string category = query != null && query.Newsgroup != null && query.Newsgroup.Name != null ? "&category=" + URLEncoding.Encode(query.Newsgroup.Name) : "";
+			return "/search?type=" + type + "&q=" + URLEncoding.Encode(link.SearchQuery.SearchText) + category + "&search";
 		}
 	}
 }
