@@ -44,6 +44,14 @@ namespace NntpApp.Tests
 		}
 
 		[Fact]
+		public void BackReferenceToAnUnknownStringIsAnError()
+		{
+			MemoryStream reply = new MemoryStream(new byte[] { 1, 0, 0, 0, 9 });
+			RpcStream rpc = new RpcStream(reply);
+			Assert.Equal("Internal error (string compression)", Assert.Throws<System.Exception>(() => rpc.GetString()).Message);
+		}
+
+		[Fact]
 		public void RequestIsPrefixedAndScrambled()
 		{
 			MemoryStream sent = new MemoryStream();
