@@ -33,7 +33,7 @@ namespace NntpApp.Tests
 
 			Assert.Contains("Location: /newsgroup/alt.binaries.sample\r\n", TestWeb.Get("/link/zalrador:?n=alt.binaries.sample"));
 			Assert.Contains("Location: /search?type=img&q=cat&search\r\n", TestWeb.Get("/link/zalrador:?q=cat&qt=i"));
-			Assert.Contains("Location: /search?type=filegroup&q=cat&search\r\n", TestWeb.Get("/link/zalrador:?q=cat&amp;qt=t&amp;cn="));
+			Assert.Contains("Location: /search?type=filegroup&q=cat&category=Samples&search\r\n", TestWeb.Get("/link/zalrador:?q=cat&amp;qt=t&amp;cn=Samples"));
 			Assert.StartsWith("HTTP/1.1 404", TestWeb.Get("/link/zalrador:?q=cat&qt=x"));
 			// A search for an app link opens the page of the link.
 			Assert.Contains("Location: /link/zalrador:?n=alt.binaries.sample", TestWeb.Get("/search?type=file&q=zalrador%3A%3Fn%3Dalt.binaries.sample&search"));
