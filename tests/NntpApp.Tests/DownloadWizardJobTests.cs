@@ -16,7 +16,7 @@ namespace NntpApp.Tests
 		[Fact]
 		public void WizardWaitsWhileUnpaidThenDownloadsAndUnpacksTheArchive()
 		{
-			WebJobs.Init();
+			TestWeb.Start();
 			// a download folder of its own (as the settings page changes it), and the files other
 			// tests downloaded removed, so that the wizard has to download the set
 			Directory.Delete(AppConfig.Instance.GetDownloadFolder(), true);
@@ -24,34 +24,34 @@ namespace NntpApp.Tests
 			AppConfig.Instance.SetDownloadFolder(folder);
 			AppEvents.FireDownloadFolderChanged(DownloadFolderMessage.DownloadFolderPathChanged);
 			// the stand-in's account is unpaid
-			Assert.True(WebJobs.WaitFor(() => AccountManager.Instance.MainAccount.DownloadLimitReached, 30));
+			Assert.True(TestWeb.WaitFor(() => AccountManager.Instance.MainAccount.DownloadLimitReached, 30));
 
-			string filegroup = "/filegroup/" + Regex.Match(WebJobs.Page("/newsgroup/alt.binaries.sample"),
+			string filegroup = "/filegroup/" + Regex.Match(TestWeb.Page("/newsgroup/alt.binaries.sample"),
 				"href=\"/filegroup/(\\d+)\\?view=files\">sample-archive<").Groups[1].Value + "?view=wizard";
 			// the page asks to wait while the wizard looks into the set's par2 file
 			string item = null;
-			Assert.True(WebJobs.WaitFor(() => (item = Regex.Match(WebJobs.Page(filegroup), "name=\"ID\" id=\"\\w+\" value=\"(\\w+)\"").Groups[1].Value) != "", 60));
-			WebJobs.Page(filegroup, "ID=" + item + "&start_download=Start+download");
+			Assert.True(TestWeb.WaitFor(() => (item = Regex.Match(TestWeb.Page(filegroup), "name=\"ID\" id=\"\\w+\" value=\"(\\w+)\"").Groups[1].Value) != "", 60));
+			TestWeb.Page(filegroup, "ID=" + item + "&start_download=Start+download");
 
 			string task = null;
-			Assert.True(WebJobs.WaitFor(() =>
+			Assert.True(TestWeb.WaitFor(() =>
 			{
-				string page = WebJobs.Page("/wizard");
+				string page = TestWeb.Page("/wizard");
 				task = Regex.Match(page, "name=\"ID\" id=\"(\\d+)\"").Groups[1].Value;
 				return page.Contains(">Paused<");
 			}, 60));
 
 			string result = Path.Combine(folder, "wizard", "sample-archive");
-			WebJobs.SetPaid(true);
+			TestWeb.SetPaid(true);
 			try
 			{
 				Assert.True(AccountManager.Instance.MainAccount.IsAccountOK);
-				WebJobs.Page("/wizard", "cmd=restart&ID=" + task);
-				Assert.True(WebJobs.WaitFor(() => WebJobs.Page("/wizard").Contains(">Finished<"), 180));
+				TestWeb.Page("/wizard", "cmd=restart&ID=" + task);
+				Assert.True(TestWeb.WaitFor(() => TestWeb.Page("/wizard").Contains(">Finished<"), 180));
 			}
 			finally
 			{
-				WebJobs.SetPaid(false);
+				TestWeb.SetPaid(false);
 			}
 			Assert.Equal(700000, new FileInfo(Path.Combine(result, "sample-video.avi")).Length);
 			Assert.Equal(41, new FileInfo(Path.Combine(result, "sample-archive.txt")).Length);

@@ -39,7 +39,7 @@ namespace NntpApp.Tests
 		[Fact]
 		public void NntpAndRpcGoThroughEachProxyAndNntpOverTls()
 		{
-			TestWeb.Port.ToString();
+			TestWeb.Start();
 			try
 			{
 				foreach (bool ssl in new bool[] { false, true })

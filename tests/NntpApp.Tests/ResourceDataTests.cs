@@ -36,10 +36,13 @@ namespace NntpApp.Tests
 		public void DefaultNewsgroupListsComeFromTheResourceFile()
 		{
 			TestEnv.Init();
-			NewsgroupList all = new NewsgroupList("groups.dat", 7);
+			// in a folder without the lists (other tests save the program's lists in its config
+			// folder); the resource file is searched by the file name
+			string dir = TestEnv.NewTempDir();
+			NewsgroupList all = new NewsgroupList(Path.Combine(dir, "groups.dat"), 7);
 			Assert.NotNull(all.Find("alt.binaries.sample.music"));
 
-			NewsgroupList subscribed = new NewsgroupList("subscribed.dat", 0);
+			NewsgroupList subscribed = new NewsgroupList(Path.Combine(dir, "subscribed.dat"), 0);
 			Assert.Contains(subscribed.GetSubscribedGroupsAssignedToCategory(), g => g.Name == "alt.binaries.sample");
 		}
 	}

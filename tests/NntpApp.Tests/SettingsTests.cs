@@ -27,49 +27,62 @@ namespace NntpApp.Tests
 		[Fact]
 		public void SavedSettingsReachTheConfigAndWhatActsOnThem()
 		{
-			string folder = TestEnv.NewTempDir();
-			string reply = TestWeb.Post("/settings?page=download", "save=Save&folder=" + Uri.EscapeDataString(folder)
-				+ "&checkBoxEnableSSL=on&checkBoxLimitSpeed=on&speedLimitValue=300&speedLimitUnit=1&connections=3");
-			Assert.Contains("class=\"info\"", reply);
-			Assert.Equal(folder, AppConfig.Instance.GetDownloadFolder());
-			Assert.Equal(3, Settings.MaxConnections);
-			Assert.True(SpeedLimitController.Instance.IsEnabled());
+			// The download folder (with its newsgroup subfolders) and the settings the other tests run
+			// with come back at the end, as the page saves them.
+			TestWeb.Start();
+			string folderBefore = AppConfig.Instance.GetDownloadFolder();
+			string newsgroupBefore = AppConfig.Instance.GetDownloadFolderNewsgroup() ? "&checkBoxDownloadNewsgroup=on" : string.Empty;
+			try
+			{
+				string folder = TestEnv.NewTempDir();
+				string reply = TestWeb.Post("/settings?page=download", "save=Save&folder=" + Uri.EscapeDataString(folder)
+					+ "&checkBoxEnableSSL=on&checkBoxLimitSpeed=on&speedLimitValue=300&speedLimitUnit=1&connections=3");
+				Assert.Contains("class=\"info\"", reply);
+				Assert.Equal(folder, AppConfig.Instance.GetDownloadFolder());
+				Assert.Equal(3, Settings.MaxConnections);
+				Assert.True(SpeedLimitController.Instance.IsEnabled());
 
-			// The news server list is fetched again, with the TLS address of the server.
-			Assert.Equal(563, NewsServerPort(563));
+				// The news server list is fetched again, with the TLS address of the server.
+				Assert.Equal(563, NewsServerPort(563));
 
-			TestWeb.Post("/settings?page=download", "save=Save&folder=" + Uri.EscapeDataString(folder) + "&speedLimitValue=300&speedLimitUnit=1&connections=5");
-			Assert.Equal(119, NewsServerPort(119));
-			Assert.False(SpeedLimitController.Instance.IsEnabled());
-			Assert.Equal(5, AppConfig.Instance.GetNntpConnections());
+				TestWeb.Post("/settings?page=download", "save=Save&folder=" + Uri.EscapeDataString(folder) + "&speedLimitValue=300&speedLimitUnit=1&connections=5");
+				Assert.Equal(119, NewsServerPort(119));
+				Assert.False(SpeedLimitController.Instance.IsEnabled());
+				Assert.Equal(5, AppConfig.Instance.GetNntpConnections());
 
-			reply = TestWeb.Post("/settings?page=proxyserver", "save=Save&proxytype=http&server=127.0.0.1&port=3128");
-			Assert.Contains("class=\"info\"", reply);
-			Assert.Equal(ProxyType.Http, SocketFactory.Instance.ProxyConfig.ProxyType);
-			Assert.Equal(3128, SocketFactory.Instance.ProxyConfig.ProxyPort);
-			TestWeb.Post("/settings?page=proxyserver", "save=Save&proxytype=proxy_none&server=&port=1080");
-			Assert.Equal(ProxyType.NoProxy, SocketFactory.Instance.ProxyConfig.ProxyType);
+				reply = TestWeb.Post("/settings?page=proxyserver", "save=Save&proxytype=http&server=127.0.0.1&port=3128");
+				Assert.Contains("class=\"info\"", reply);
+				Assert.Equal(ProxyType.Http, SocketFactory.Instance.ProxyConfig.ProxyType);
+				Assert.Equal(3128, SocketFactory.Instance.ProxyConfig.ProxyPort);
+				TestWeb.Post("/settings?page=proxyserver", "save=Save&proxytype=proxy_none&server=&port=1080");
+				Assert.Equal(ProxyType.NoProxy, SocketFactory.Instance.ProxyConfig.ProxyType);
 
-			// Unchecked boxes are saved as off.
-			reply = TestWeb.Post("/settings?page=misc", "save=Save&thumbsPerPage=24&checkBoxRecycleBin=on&checkBoxDLWizardUnrar=on&checkBoxFlatrateOptional=on");
-			Assert.Equal(24, AppConfig.Instance.GetThumbnailsPerPageWeb());
-			Assert.False(AppConfig.Instance.GetFilterErotic());
-			Assert.True(AppConfig.Instance.GetFlatrateOptional());
+				// Unchecked boxes are saved as off.
+				reply = TestWeb.Post("/settings?page=misc", "save=Save&thumbsPerPage=24&checkBoxRecycleBin=on&checkBoxDLWizardUnrar=on&checkBoxFlatrateOptional=on");
+				Assert.Equal(24, AppConfig.Instance.GetThumbnailsPerPageWeb());
+				Assert.False(AppConfig.Instance.GetFilterErotic());
+				Assert.True(AppConfig.Instance.GetFlatrateOptional());
 
-			// The nickname goes to the chat server over RPC (chat_setnickname) on a thread of its own.
-			reply = TestWeb.Post("/settings?page=chat", "save=Save&nickname=Settler");
-			Assert.Contains("class=\"info\"", reply);
-			Assert.Equal("Settler", AppConfig.Instance.GetString("Chat.Nickname"));
-			for (int i = 0; i < 100 && !TestEnv.StandIn.Nicknames.ContainsKey("settler"); i++) Thread.Sleep(100);
-			Assert.Equal("sample", TestEnv.StandIn.Nicknames["settler"]);
+				// The nickname goes to the chat server over RPC (chat_setnickname) on a thread of its own.
+				reply = TestWeb.Post("/settings?page=chat", "save=Save&nickname=Settler");
+				Assert.Contains("class=\"info\"", reply);
+				Assert.Equal("Settler", AppConfig.Instance.GetString("Chat.Nickname"));
+				for (int i = 0; i < 100 && !TestEnv.StandIn.Nicknames.ContainsKey("settler"); i++) Thread.Sleep(100);
+				Assert.Equal("sample", TestEnv.StandIn.Nicknames["settler"]);
 
-			// The web server restarts on the new port.
-			int oldPort = TestWeb.Port;
-			int newPort = TestWeb.FreePort();
-			reply = TestWeb.Post("/settings?page=web", "save=Save&enableServer=on&port=" + newPort + "&theme=1");
-			Assert.Contains("Location: /settings?page=web&saved", reply);
-			Assert.Contains("The settings have been saved.", TestWeb.Get(TestWeb.WaitForPort(newPort), "/settings?page=web&saved"));
-			Assert.Equal(newPort, AppConfig.Instance.GetWebserverPort());
+				// The web server restarts on the new port.
+				int oldPort = TestWeb.Port;
+				int newPort = TestWeb.FreePort();
+				reply = TestWeb.Post("/settings?page=web", "save=Save&enableServer=on&port=" + newPort + "&theme=1");
+				Assert.Contains("Location: /settings?page=web&saved", reply);
+				Assert.Contains("The settings have been saved.", TestWeb.Get(TestWeb.WaitForPort(newPort), "/settings?page=web&saved"));
+				Assert.Equal(newPort, AppConfig.Instance.GetWebserverPort());
+			}
+			finally
+			{
+				TestWeb.Post("/settings?page=download", "save=Save&folder=" + Uri.EscapeDataString(folderBefore) + newsgroupBefore + "&speedLimitValue=0&connections=5");
+				TestWeb.Post("/settings?page=proxyserver", "save=Save&proxytype=proxy_none&server=&port=1080");
+			}
 		}
 
 		[Fact]

@@ -6,6 +6,7 @@ using NntpApp.nntp.chat;
 using NntpApp.nntp.server;
 using NntpApp.util;
 using Xunit;
+using static NntpApp.Tests.TestWeb;
 
 namespace NntpApp.Tests
 {
@@ -15,18 +16,6 @@ namespace NntpApp.Tests
 	/// </summary>
 	public class WebJobsTests
 	{
-		static string Get(string path, string cookie = null)
-		{
-			return WebTemplateTests.Serve("GET " + path + " HTTP/1.0\r\nHost: 127.0.0.1\r\n"
-				+ (cookie == null ? string.Empty : "Cookie: " + cookie + "\r\n") + "\r\n");
-		}
-
-		static string Post(string path, string body)
-		{
-			return WebTemplateTests.Serve("POST " + path + " HTTP/1.0\r\nHost: 127.0.0.1\r\n"
-				+ "Content-Type: application/x-www-form-urlencoded\r\nContent-Length: " + body.Length + "\r\n\r\n" + body);
-		}
-
 		static string Header(string response, string name)
 		{
 			Match m = Regex.Match(response, "^" + name + ": (.*?)\r$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
@@ -39,25 +28,7 @@ namespace NntpApp.Tests
 		/// </summary>
 		public WebJobsTests()
 		{
-			TestEnv.Init();
-			SignIn();
-		}
-
-		/// <summary>
-		/// Signs in through /login once; later local requests are let in by the local auto-login.
-		/// </summary>
-		static void SignIn()
-		{
-			ZalraDorStub.ZalraDorServer standIn = TestEnv.StandIn;
-			// singletons the pages read, set up as the program's init does
-			if (ServerStatus.Instance == null)
-				ServerStatus.Initialize();
-			if (ArticleStatusStore.Instance == null)
-				ArticleStatusStore.Initialize(new ArticleStatusStore(Program.CfgPath, true));
-			if (LinkFactory.Instance == null)
-				LinkFactory.Instance = new ZalraDor.nntp.LinkFactoryZalraDor();
-			if (!AppConfig.Instance.IsAccountConfigured)
-				Assert.StartsWith("HTTP/1.1 301", Post("/login", "username=sample&password=sample-pass"));
+			TestWeb.Start();
 		}
 
 		static string FilegroupID(string title)
@@ -70,27 +41,33 @@ namespace NntpApp.Tests
 		public void SignInRefusesAWrongPasswordStoresAGoodOneEncryptedAndSetsTheCookie()
 		{
 			AppConfig.Instance.SetLogin(string.Empty, string.Empty);
+			try
+			{
+				string failed = Post("/login", "username=sample&password=wrong&r=/search");
+				Assert.StartsWith("HTTP/1.1 200", failed);
+				Assert.Contains("<p class=\"error\">", failed);
+				Assert.False(AppConfig.Instance.IsAccountConfigured);
+				Assert.StartsWith("HTTP/1.1 301", Get("/newsgroups"));
 
-			string failed = Post("/login", "username=sample&password=wrong&r=/search");
-			Assert.StartsWith("HTTP/1.1 200", failed);
-			Assert.Contains("<p class=\"error\">", failed);
-			Assert.False(AppConfig.Instance.IsAccountConfigured);
-			Assert.StartsWith("HTTP/1.1 301", Get("/newsgroups"));
+				string ok = Post("/login", "username=sample&password=sample-pass&r=/");
+				Assert.StartsWith("HTTP/1.1 301", ok);
+				Assert.Equal("/newsgroups", Header(ok, "Location"));
+				Assert.StartsWith("zalrador=" + WebSessionID(), Header(ok, "Set-Cookie"));
 
-			string ok = Post("/login", "username=sample&password=sample-pass&r=/");
-			Assert.StartsWith("HTTP/1.1 301", ok);
-			Assert.Equal("/newsgroups", Header(ok, "Location"));
-			Assert.StartsWith("zalrador=" + WebSessionID(), Header(ok, "Set-Cookie"));
+				// stored encrypted, read back by a fresh start's PlatformSpecific
+				Assert.DoesNotContain("sample-pass", AppConfig.Instance.GetString("u"));
+				Assert.DoesNotContain("sample", AppConfig.Instance.GetString("login"));
+				PlatformSpecific.Instance = new PlatformSpecificLinux();
+				Assert.Equal("sample", AppConfig.Instance.GetLogin());
+				Assert.Equal("sample-pass", PlatformSpecific.Instance.GetPassword());
 
-			// stored encrypted, read back by a fresh start's PlatformSpecific
-			Assert.DoesNotContain("sample-pass", AppConfig.Instance.GetString("u"));
-			Assert.DoesNotContain("sample", AppConfig.Instance.GetString("login"));
-			PlatformSpecific.Instance = new PlatformSpecificLinux();
-			Assert.Equal("sample", AppConfig.Instance.GetLogin());
-			Assert.Equal("sample-pass", PlatformSpecific.Instance.GetPassword());
-
-			// local auto-login once an account is stored
-			Assert.StartsWith("HTTP/1.1 200", Get("/newsgroups"));
+				// local auto-login once an account is stored
+				Assert.StartsWith("HTTP/1.1 200", Get("/newsgroups"));
+			}
+			finally
+			{
+				AppConfig.Instance.SetLogin("sample", "sample-pass");
+			}
 		}
 
 		static string WebSessionID() { return web.WebSession.GetSessionID(); }

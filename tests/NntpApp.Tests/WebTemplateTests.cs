@@ -1,10 +1,6 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
-using NntpApp.nntp;
 using NntpApp.util;
 using NntpApp.util.httpd;
 using NntpApp.web;
@@ -72,47 +68,10 @@ namespace NntpApp.Tests
 			Assert.Equal("<p>error page</p>", html);
 		}
 
-		static string Request(int port, string request)
-		{
-			using (TcpClient client = new TcpClient())
-			{
-				client.Connect(IPAddress.Loopback, port);
-				NetworkStream stream = client.GetStream();
-				byte[] data = Encoding.ASCII.GetBytes(request);
-				stream.Write(data, 0, data.Length);
-				client.ReceiveTimeout = 20000;
-				return new StreamReader(stream, Encoding.UTF8).ReadToEnd();
-			}
-		}
-
-		internal static string Serve(string request)
-		{
-			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-
-			HttpServer server = new HttpServer();
-			server.AddServlet("/", new ZalraDorServlet());
-			server.Bind(IPAddress.Loopback, port);
-			Thread thread = new Thread(server.Run);
-			thread.IsBackground = true;
-			thread.Start();
-			try
-			{
-				return Request(port, request);
-			}
-			finally
-			{
-				server.Cancel();
-			}
-		}
-
 		[Fact]
 		public void LoginPageIsServedWithItsForm()
 		{
-			TestEnv.Init();
-			string response = Serve("GET /login?r=/search HTTP/1.0\r\nHost: 127.0.0.1\r\n\r\n");
+			string response = TestWeb.Get("/login?r=/search");
 
 			Assert.StartsWith("HTTP/1.1 200", response);
 			Assert.Contains("<title>Login - ", response);

@@ -28,6 +28,7 @@ namespace NntpApp.Tests
 		[Fact]
 		public void MultiPartDecodesToOriginalWithMatchingPartCrc()
 		{
+			TestEnv.Init();
 			byte[] data = new byte[1000];
 			for (int i = 0; i < data.Length; i++) data[i] = (byte)(i * 7);   // all byte values, also the escaped ones
 			string src = Path.Combine(TestEnv.NewTempDir(), "data.bin");
