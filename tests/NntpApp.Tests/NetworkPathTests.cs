@@ -13,6 +13,15 @@ namespace NntpApp.Tests
 	/// </summary>
 	public class NetworkPathTests
 	{
+		/// <summary>
+		/// Apart from the tests: Mono runs the type initializers of a method's classes as it
+		/// compiles it, and they need the resources TestEnv loads.
+		/// </summary>
+		public NetworkPathTests()
+		{
+			TestEnv.Init();
+		}
+
 		static void SetProxy(ProxyType type, int port)
 		{
 			// As the proxy settings page saves it.
@@ -67,7 +76,6 @@ namespace NntpApp.Tests
 		[Fact]
 		public void SelfSignedCertificateIsTakenOnlyWithTheFlagsThatAllowIt()
 		{
-			TestEnv.Init();
 			SocketFactory.Instance.Connect("127.0.0.1", 563, false, 10, true, "127.0.0.1", SSLFlagsEnum.IgnoreName | SSLFlagsEnum.IgnoreRoot).Close();
 			Assert.ThrowsAny<Exception>(() => SocketFactory.Instance.Connect("127.0.0.1", 563, false, 10, true, "127.0.0.1", SSLFlagsEnum.None));
 			Assert.ThrowsAny<Exception>(() => SocketFactory.Instance.Connect("127.0.0.1", 563, false, 10, true, "127.0.0.1", SSLFlagsEnum.IgnoreName));
@@ -76,7 +84,6 @@ namespace NntpApp.Tests
 		[Fact]
 		public void SpeedLimitMakesReadersWaitForTheBytesAboveTheRate()
 		{
-			TestEnv.Init();
 			try
 			{
 				// 800 kbit/s = 102400 bytes/s: a burst of one second's bytes waits about a second.

@@ -14,17 +14,24 @@ namespace NntpApp.Tests
 	/// </summary>
 	public class ResourceDataTests
 	{
+		/// <summary>
+		/// Apart from the tests: Mono runs the type initializers of a method's classes as it
+		/// compiles it, and they need the resources TestEnv loads.
+		/// </summary>
+		public ResourceDataTests()
+		{
+			TestEnv.Init();
+		}
+
 		[Fact]
 		public void ThemeTemplateFallsBackToThePackedGlobalTemplate()
 		{
-			TestEnv.Init();
 			Assert.NotNull(WebUtil.GetTemplate("page", WebTheme.ThemeVista.Name));
 		}
 
 		[Fact]
 		public void LanguageFileHoldsTheTextsTheCodeLooksUp()
 		{
-			TestEnv.Init();
 			// A missing entry shows the key itself.
 			foreach (WebTheme theme in WebTheme.AllThemes)
 				Assert.NotEqual("theme_" + theme.Name, theme.TranslatedName);
@@ -35,7 +42,6 @@ namespace NntpApp.Tests
 		[Fact]
 		public void DefaultNewsgroupListsComeFromTheResourceFile()
 		{
-			TestEnv.Init();
 			// in a folder without the lists (other tests save the program's lists in its config
 			// folder); the resource file is searched by the file name
 			string dir = TestEnv.NewTempDir();

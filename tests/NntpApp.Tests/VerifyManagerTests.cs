@@ -7,6 +7,15 @@ namespace NntpApp.Tests
 {
 	public class VerifyManagerTests
 	{
+		/// <summary>
+		/// Apart from the tests: Mono runs the type initializers of a method's classes as it
+		/// compiles it, and they need the resources TestEnv loads.
+		/// </summary>
+		public VerifyManagerTests()
+		{
+			TestEnv.Init();
+		}
+
 		private static Dictionary<string, VerifyStatus> VerifyAll(string dir, string listFile, string content)
 		{
 			File.WriteAllText(Path.Combine(dir, listFile), content);
@@ -19,7 +28,6 @@ namespace NntpApp.Tests
 		[Fact]
 		public void SfvChecksCrc32()
 		{
-			TestEnv.Init();
 			string dir = TestEnv.NewTempDir();
 			File.WriteAllText(Path.Combine(dir, "a.txt"), "123456789");
 			File.WriteAllText(Path.Combine(dir, "b.txt"), "123456780");
@@ -34,7 +42,6 @@ namespace NntpApp.Tests
 		[Fact]
 		public void Md5ListChecksHash()
 		{
-			TestEnv.Init();
 			string dir = TestEnv.NewTempDir();
 			File.WriteAllText(Path.Combine(dir, "a.txt"), "123456789");
 			File.WriteAllText(Path.Combine(dir, "b.txt"), "123456780");

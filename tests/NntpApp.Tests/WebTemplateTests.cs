@@ -14,6 +14,15 @@ namespace NntpApp.Tests
 	/// </summary>
 	public class WebTemplateTests
 	{
+		/// <summary>
+		/// Apart from the tests: Mono runs the type initializers of a method's classes as it
+		/// compiles it, and they need the resources TestEnv loads.
+		/// </summary>
+		public WebTemplateTests()
+		{
+			TestEnv.Init();
+		}
+
 		static string Render(WebElement element, Action<WebContext> setVariables)
 		{
 			MemoryStream stream = new MemoryStream();
@@ -30,7 +39,6 @@ namespace NntpApp.Tests
 		[Fact]
 		public void BlocksPrintTheirVariablesEscapedOrRawAndUnsetOnesAsNothing()
 		{
-			TestEnv.Init();
 			Template template = TemplateParser.ParseString(
 				"comment outside blocks\n{{block Main}}<p>{{title}}|{{html}}|{{missing}}|{{count}}|{{inner}}</p>{{end}}\n" +
 				"{{block Inner}}<i>{{title}}</i>{{end}}", WebTheme.ThemeVista.Name);
@@ -51,14 +59,12 @@ namespace NntpApp.Tests
 		[Fact]
 		public void BrokenTemplateGivesNull()
 		{
-			TestEnv.Init();
 			Assert.Null(TemplateParser.ParseString("{{block Main}}<p>{{title}}</p>", WebTheme.ThemeVista.Name));
 		}
 
 		[Fact]
 		public void ClearOutputDropsWhatWasWrittenBeforeTheFlush()
 		{
-			TestEnv.Init();
 			string html = Render(new TemplateElementText("<p>error page</p>"), ctx =>
 			{
 				ctx.Write("<p>half a page</p>");

@@ -12,6 +12,15 @@ namespace NntpApp.Tests
 	public class YEncTests
 	{
 		/// <summary>
+		/// Apart from the tests: Mono runs the type initializers of a method's classes as it
+		/// compiles it, and they need the resources TestEnv loads.
+		/// </summary>
+		public YEncTests()
+		{
+			TestEnv.Init();
+		}
+
+		/// <summary>
 		/// Lines of one posted part as the NNTP reader hands them on: CRLF split, bytes as
 		/// Latin-1 chars, leading ".." unstuffed.
 		/// </summary>
@@ -28,7 +37,6 @@ namespace NntpApp.Tests
 		[Fact]
 		public void MultiPartDecodesToOriginalWithMatchingPartCrc()
 		{
-			TestEnv.Init();
 			byte[] data = new byte[1000];
 			for (int i = 0; i < data.Length; i++) data[i] = (byte)(i * 7);   // all byte values, also the escaped ones
 			string src = Path.Combine(TestEnv.NewTempDir(), "data.bin");
