@@ -14,17 +14,24 @@ namespace NntpApp.Tests
 	/// </summary>
 	public class ResourceDataTests
 	{
+		/// <summary>
+		/// Apart from the tests: Mono runs the type initializers of a method's classes as it
+		/// compiles it, and they need the resources TestEnv loads.
+		/// </summary>
+		public ResourceDataTests()
+		{
+			TestEnv.Init();
+		}
+
 		[Fact]
 		public void ThemeTemplateFallsBackToThePackedGlobalTemplate()
 		{
-			TestEnv.Init();
 			Assert.NotNull(WebUtil.GetTemplate("page", WebTheme.ThemeVista.Name));
 		}
 
 		[Fact]
 		public void LanguageFileHoldsTheTextsTheCodeLooksUp()
 		{
-			TestEnv.Init();
 			// A missing entry shows the key itself.
 			foreach (WebTheme theme in WebTheme.AllThemes)
 				Assert.NotEqual("theme_" + theme.Name, theme.TranslatedName);
@@ -35,11 +42,13 @@ namespace NntpApp.Tests
 		[Fact]
 		public void DefaultNewsgroupListsComeFromTheResourceFile()
 		{
-			TestEnv.Init();
-			NewsgroupList all = new NewsgroupList("groups.dat", 7);
+			// in a folder without the lists (other tests save the program's lists in its config
+			// folder); the resource file is searched by the file name
+			string dir = TestEnv.NewTempDir();
+			NewsgroupList all = new NewsgroupList(Path.Combine(dir, "groups.dat"), 7);
 			Assert.NotNull(all.Find("alt.binaries.sample.music"));
 
-			NewsgroupList subscribed = new NewsgroupList("subscribed.dat", 0);
+			NewsgroupList subscribed = new NewsgroupList(Path.Combine(dir, "subscribed.dat"), 0);
 			Assert.Contains(subscribed.GetSubscribedGroupsAssignedToCategory(), g => g.Name == "alt.binaries.sample");
 		}
 	}
