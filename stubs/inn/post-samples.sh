@@ -4,12 +4,13 @@
 # subjects like `"name.ext" yEnc (1/3)`, files bigger than one part split into parts with
 # =ybegin part= / =ypart / =yend pcrc32= crc32=.
 #   post-samples.sh                          makes the sample files in $SAMPLE_DIR and posts them
-#                                            once (skipped while alt.binaries.sample has articles)
+#                                            once (each group is skipped while it has articles)
 #   post-samples.sh --file PATH --group NAME posts one file of your own
 # Samples: a plain binary file, a RAR archive in stored volumes (RAR 3.x format, written here as
 # no rar packer is in Debian main) with a PAR2 set made by par2, an .nfo text (all to
 # alt.binaries.sample), a PNG and a JPEG image (alt.binaries.sample.pictures) and an MP3 of
-# silence (alt.binaries.sample.music).
+# silence (alt.binaries.sample.music); the RAR/PAR2 set again without its last volume
+# (alt.binaries.sample.repair), which only a PAR2 repair completes.
 set -e
 SAMPLE_DIR=${SAMPLE_DIR:-/var/tmp/nntp-samples}
 POST_PY='
@@ -127,10 +128,18 @@ if [ "$1" = "--file" ]; then
 	exit 0
 fi
 
-if [ "$(python3 -c "$POST_PY" --count alt.binaries.sample)" != "0" ]; then
-	echo "alt.binaries.sample has articles already, nothing posted"
+# The groups without articles yet; post GROUP FILE... posts only to those.
+EMPTY=""
+for g in alt.binaries.sample alt.binaries.sample.pictures alt.binaries.sample.music alt.binaries.sample.repair; do
+	[ "$(python3 -c "$POST_PY" --count $g)" = "0" ] && EMPTY="$EMPTY $g "
+done
+if [ -z "$EMPTY" ]; then
+	echo "the sample groups have articles already, nothing posted"
 	exit 0
 fi
+post() {
+	case "$EMPTY" in *" $1 "*) python3 -c "$POST_PY" "$@";; *) echo "$1 has articles already, $2 not posted";; esac
+}
 
 mkdir -p "$SAMPLE_DIR"
 cd "$SAMPLE_DIR"
@@ -164,8 +173,10 @@ unrar-free x check/joined.rar check/ >/dev/null
 cmp check/sample-video.avi sample-video.avi && cmp check/sample-archive.txt sample-archive.txt
 rm -r check
 
-python3 -c "$POST_PY" alt.binaries.sample sample-data.bin
-python3 -c "$POST_PY" alt.binaries.sample sample-archive.nfo sample-archive.par2 sample-archive.part*.rar sample-archive.vol*.par2
-python3 -c "$POST_PY" alt.binaries.sample.pictures sample-picture.png
-python3 -c "$POST_PY" alt.binaries.sample.pictures sample-photo.jpg
-python3 -c "$POST_PY" alt.binaries.sample.music sample-music.mp3
+post alt.binaries.sample sample-data.bin
+post alt.binaries.sample sample-archive.nfo sample-archive.par2 sample-archive.part*.rar sample-archive.vol*.par2
+post alt.binaries.sample.pictures sample-picture.png
+post alt.binaries.sample.pictures sample-photo.jpg
+post alt.binaries.sample.music sample-music.mp3
+# part3.rar (100166 bytes, 7 blocks) left out: the 18 recovery blocks don't cover part2.rar (19 blocks).
+post alt.binaries.sample.repair sample-archive.nfo sample-archive.par2 sample-archive.part[12].rar sample-archive.vol*.par2

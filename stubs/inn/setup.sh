@@ -2,13 +2,13 @@
 # Stands in for the Usenet provider the program downloads from: Debian's INN (inn2) on
 # 127.0.0.1:119, readers log in with AUTHINFO USER/PASS (user "sample", password "sample-pass",
 # checked by ckpasswd), nnrpd also serves TLS on 127.0.0.1:563 with a self-signed certificate,
-# and the sample groups alt.binaries.sample, alt.binaries.sample.pictures and
-# alt.binaries.sample.music exist. Also installs the tools post-samples.sh and stubs/unrar use.
+# and the sample groups alt.binaries.sample, alt.binaries.sample.pictures,
+# alt.binaries.sample.music and alt.binaries.sample.repair exist. Also installs the tools post-samples.sh and stubs/unrar use.
 # Runs as root, needs no stdin and may run again; returns once port 119 answers.
 set -e
 export DEBIAN_FRONTEND=noninteractive
 CONF=/etc/news
-GROUPS_="alt.binaries.sample alt.binaries.sample.pictures alt.binaries.sample.music"
+GROUPS_="alt.binaries.sample alt.binaries.sample.pictures alt.binaries.sample.music alt.binaries.sample.repair"
 
 PKGS=""
 for p in inn2 par2 unrar-free python3 openssl libjpeg-turbo-progs; do
