@@ -31,9 +31,10 @@ namespace NntpApp.Tests
 			TestWeb.Start();
 		}
 
+		/// <summary>The filegroup TITLE of alt.binaries.sample (alt.binaries.sample.repair has one of that title too).</summary>
 		static string FilegroupID(string title)
 		{
-			string page = Get("/search?type=filegroup&q=" + title + "&search");
+			string page = Get("/newsgroup/alt.binaries.sample");
 			return Regex.Match(page, "/filegroup/(\\d+)\\?view=files\">" + title + "<").Groups[1].Value;
 		}
 
