@@ -14,12 +14,14 @@ namespace NntpApp.Tests
 		{
 			string feed = TestWeb.Get(ImageRssServlet.GetLinkNewsgroup("alt.binaries.sample.pictures", 0, 1));
 			Assert.Contains("application/rss+xml", feed);
-			Match thumbnail = Regex.Match(feed, "<media:thumbnail url=\"http://127\\.0\\.0\\.1:\\d+(/t/\\d+)\"/>");
-			Assert.True(thumbnail.Success, feed);
-
-			string image = TestWeb.Get(thumbnail.Groups[1].Value);
-			Assert.StartsWith("HTTP/1.1 200", image);
-			Assert.Contains("Content-Type: image/jpeg", image);
+			// Both pictures are posted in the same second, so the feed may list either first.
+			MatchCollection items = Regex.Matches(feed, "<item>\\s*<title>([^<]*)</title>(?:(?!</item>)[\\s\\S])*<media:thumbnail url=\"http://127\\.0\\.0\\.1:\\d+(/t/\\d+)\"/>");
+			Assert.Equal(2, items.Count);
+			foreach (Match item in items) {
+				string image = TestWeb.Get(item.Groups[2].Value);
+				Assert.StartsWith("HTTP/1.1 200", image);
+				Assert.Contains(item.Groups[1].Value.Contains("sample-photo") ? "Content-Type: image/jpeg" : "Content-Type: image/png", image);
+			}
 			Assert.StartsWith("HTTP/1.1 404", TestWeb.Get("/t/12345"));
 		}
 
