@@ -1,19 +1,17 @@
+using NntpApp.nntp;
+
 namespace NntpApp.util
 {
 	/// <summary>
-	/// Language IDs, the same numbers as Settings.LanguageID_*.
+	/// Language IDs, the numbers of Settings.LanguageID_*.
 	/// </summary>
 	public static class Language
 	{
-		public const int German = 0;
-		public const int English = 1;
-		public const int French = 2;
-		public const int Spanish = 3;
-		public const int Dutch = 4;
-		public const int Portugese = 5;
-		public const int Romanian = 6;
-		public const int Turkish = 7;
-		public const int Italian = 8;
-		public const int Chinese = 9;
+		public const int German = Settings.LanguageID_German;
+		public const int English = Settings.LanguageID_English;
+		public const int French = Settings.LanguageID_French;
+		public const int Spanish = Settings.LanguageID_Spanish;
+		public const int Dutch = Settings.LanguageID_Dutch;
+		public const int Italian = Settings.LanguageID_Italian;
 	}
 }

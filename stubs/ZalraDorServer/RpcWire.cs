@@ -146,12 +146,6 @@ namespace ZalraDorStub
 			Byte(i);
 		}
 
-		public void Word(int w)
-		{
-			Byte(w >> 8);
-			Byte(w);
-		}
-
 		public void Long(long val)
 		{
 			for (int i = 56; i >= 0; i -= 8)

@@ -103,11 +103,6 @@ namespace ZalraDorStub
 			}
 		}
 
-		public bool HasNfo
-		{
-			get { return Files.Exists(f => UsenetIndex.HasExtension(f.FileName, "nfo")); }
-		}
-
 		/// <summary>
 		/// Kind of most files (1 pictures, 2 audio, 3 movie, 4 archive or program), plus 1024 when a
 		/// PAR2 set is part of it.
