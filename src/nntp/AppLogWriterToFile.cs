@@ -86,9 +86,9 @@ namespace NntpApp.nntp
         {
           try
           {
-            // On a date change the file is reopened. With daily rotation this moves writing to the
+            // With daily rotation the file is reopened on a date change. This moves writing to the
             // new dated file.
-            if (DateTime.Today.Equals(currentLogFileDate) == false)
+            if (RotateLogDaily && DateTime.Today.Equals(currentLogFileDate) == false)
             {
               Close();
               OpenLogFile();
