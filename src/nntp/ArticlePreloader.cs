@@ -266,9 +266,11 @@ namespace NntpApp.nntp {
 					task.FilegroupID = serverArticle.ThreadID;
 				}
 				
-				request.TotalBytes += p.Size;
-				request.Tasks.Add( task );
-				request.MessageIDToTask[p.MessageID] = task;
+				lock( lockObject ) {
+					request.TotalBytes += p.Size;
+					request.Tasks.Add( task );
+					request.MessageIDToTask[p.MessageID] = task;
+				}
 				
 				// Keeps TotalBytes positive so the percent division in Progress cannot divide by
 				// zero when all parts report size 0.
@@ -280,7 +282,7 @@ namespace NntpApp.nntp {
 			lock( lockObject ) {
 				UpdateStatistics(request);
 				AppLog.Trace( "articlepreloader", "request ID " + request.ID + ": added tasks. Now " + request.NumMissingParts + " missing parts" );
-				requests.Add( request );
+				if ( !requests.Contains( request ) ) requests.Add( request );
 				Monitor.PulseAll( lockObject );
 			}
 			
