@@ -222,7 +222,8 @@ public class DownloadHistory {
 		private void SetFinished() {
 			try {
 				lock(DownloadHistory.Instance.loadingSyncFinished) {
-					DownloadHistory.Instance.loadingThread = null;
+					if(DownloadHistory.Instance.loadingThread == this)
+						DownloadHistory.Instance.loadingThread = null;
 					Monitor.PulseAll(DownloadHistory.Instance.loadingSyncFinished);
 				}
 			}
