@@ -504,7 +504,7 @@ namespace NntpApp.nntp {
 						}
 						else {
 							list.Remove(img);
-							this.NavigateNext();
+							this.UpdatePreviousNext();
 						}
 						if (this.selected == null)
 							this.Open(null); // notify load fail
