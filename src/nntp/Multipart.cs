@@ -134,7 +134,7 @@ namespace NntpApp.nntp
 		
 		private PartPattern getPartPattern(string str, int idx) {
 			int off = idx;
-			char typeCh = str[idx];
+			char typeCh = idx < str.Length ? str[idx] : '\0';
 			char endCh;
 			switch (typeCh) {
 				case '(':
