@@ -600,7 +600,11 @@ namespace NntpApp.nntp
                     // Removing first makes Add replace an existing group of the same name.
                     // Otherwise map.Add could fail on the duplicate key, and the list would hold
                     // the name twice.
-                    InternalRemove(g);
+                    if (map.ContainsKey(g.Name))
+                    {
+                        map.Remove(g.Name);
+                        list.RemoveAll(x => x.Name.Equals(g.Name));
+                    }
                     map.Add(g.Name, g);
                     list.Add(g);
                 }
