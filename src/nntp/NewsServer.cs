@@ -106,8 +106,9 @@ namespace NntpApp.nntp
         /// otherwise.</returns>
         public override bool Equals(object obj)
         {
-            // The cast throws if obj is null or is not a NewsServer.
-            return ((NewsServer)obj).ID == ID;
+            // A null obj or one that is not a NewsServer is not equal.
+            NewsServer other = obj as NewsServer;
+            return other != null && other.ID == ID;
         }
 
 
