@@ -143,8 +143,8 @@ namespace NntpApp.nntp
 
             Status<T> status = new Status<T>();
 
-            // Once a server is pinned, no other server is tried. The loop ends only on success or
-            // after MaxErrors errors.
+            // Once a server is pinned, no other server is tried. The loop ends only on success,
+            // after MaxErrors errors, or when the app closes.
             if (singleServer != null)
             {
                 while (true)
@@ -153,6 +153,7 @@ namespace NntpApp.nntp
                     // Errors keep accumulating in status over all attempts, and the earliest one
                     // is reported.
                     if (status.Errors.Count >= MaxErrors) throw status.Errors[0];
+                    if (AppEvents.ClosingApp) throw new AppException(ErrorCode.ErrConnectionClosed);
                 }
             }
 
@@ -168,9 +169,8 @@ namespace NntpApp.nntp
                 if (AppEvents.ClosingApp) throw new AppException(ErrorCode.ErrConnectionClosed);
 
                 servers = GetServerList<T>(cmd, isUpload, retry + 1);
-                // When filters leave no servers, the loop waits and does not count a retry, so it
-                // can loop until the app closes.
-                if (servers.Count <= 0) { Thread.Sleep(1000); continue; }
+                // When filters leave no servers, the loop waits and counts a retry.
+                if (servers.Count <= 0) { Thread.Sleep(1000); retry++; continue; }
 
                 foreach (NewsServer server in servers)
                 {
