@@ -227,7 +227,7 @@ namespace NntpApp.nntp {
                     client.RemovePipelineUser();
                 foreach (ConnectionEntry c in entry.Connections) {
                     if (c.Client == client) {
-                        if (c.Close)
+                        if (c.Close && c.Client.GetPipelineUsers() == 0)
                             RemoveConnection(client);
                         else if (c.Active) {
                             // Stays active until the last pipeline user has released it.
