@@ -114,9 +114,9 @@ namespace NntpApp.nntp
 			}
 			catch(Exception x) {
 				NewsServerList.Instance.ResetSpeed(server.ID);
+				Close();
 				if(DownloadLimitReached)
 					throw new AppException(ErrorCode.ErrDownloadLimit).SetServerMessage(Message);
-				Close();
 
 				if(x is AppException)
 					throw new AppException(ErrorCode.ErrLoginFailed, "using login: " + config.Login, x);
@@ -458,8 +458,10 @@ namespace NntpApp.nntp
 			if(progress != null)
 				progress(null, bytes);
 
-			config.Account.articleDownloaded = true;
-			config.Account.BytesDownloaded += bytes;
+			if(config.Account != null) {
+				config.Account.articleDownloaded = true;
+				config.Account.BytesDownloaded += bytes;
+			}
 			return sb.ToString();
 		}
 
@@ -493,8 +495,10 @@ namespace NntpApp.nntp
 			if(progress != null)
 				progress(list, bytes);
 
-			config.Account.articleDownloaded = true;
-			config.Account.BytesDownloaded += bytes;
+			if(config.Account != null) {
+				config.Account.articleDownloaded = true;
+				config.Account.BytesDownloaded += bytes;
+			}
 			return list.ToArray();
 		}
 
@@ -556,9 +560,9 @@ namespace NntpApp.nntp
 					stream.Flush();
 			}
 			catch(Exception x) {
-				closed = true;
 				AppLog.Log(NNTPLogKey, serverName, x);
 				Close(false);
+				closed = true;
 				throw;
 			}
 		}
