@@ -131,8 +131,8 @@ namespace NntpApp.nntp
 
         public void OverrideServerAddress(string server, string newAddress)
         {
-            // Empty or default values remove the override. The default lookup throws for a server
-            // with no default entry, before anything is saved.
+            // Empty or default values remove the override. A server with no default entry keeps
+            // any non-empty address as its override.
             if (string.IsNullOrEmpty(newAddress) || newAddress.Equals(this.serverDefaults[server]))
                 this.serverMappings.Remove(server);
             else
