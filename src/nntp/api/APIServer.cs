@@ -255,13 +255,13 @@ namespace NntpApp.nntp.api
 			sb.Append("\"");
 			foreach (char ch in str) {
 				if (ch == '\'') {
-					sb.Append("\\'");
+					sb.Append(ch);
 				} else if (ch == '\"') {
 					sb.Append("\\\"");
 				} else if (ch == '\\') {
 					sb.Append("\\\\");
 				} else if (ch == '\0') {
-					sb.Append("\\0");
+					sb.Append("\\u0000");
 				} else if (ch == '\r') {
 					sb.Append("\\r");
 				} else if (ch == '\n') {
@@ -269,7 +269,7 @@ namespace NntpApp.nntp.api
 				} else if (ch == '\t') {
 					sb.Append("\\t");
 				} else if (ch >= 128 && ch < 256) {
-					sb.Append("\\x");
+					sb.Append("\\u00");
 					sb.Append(Hex(ch >> 4));
 					sb.Append(Hex(ch));
 				} else if (ch >= 256) {
