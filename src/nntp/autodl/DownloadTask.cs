@@ -568,7 +568,7 @@ namespace NntpApp.nntp.autodl
 			{
 				try
 				{
-					List<LogMessage> t = LoadList<DownloadTask.LogMessage>(hash, "log");
+					List<LogMessage> t = new List<LogMessage>((List<LogMessage>)hash["log"]);
 					LogMessages = t;
 				}
 				catch(Exception e)
