@@ -840,11 +840,11 @@ namespace NntpApp.nntp.autodl {
 					
 					// With at most one par base name per filegroup the item is named after the
 					// filegroup alone; otherwise a short suffix tells the items apart.
-					if (pars.Count <= 1) {
+					if (pars.Count <= 1 || item.PathParFiles.Count == 0) {
 						item.Name = StringUtil.Left(SecurityUtil.CheckFilename(filegroupName, false), PlatformSpecific.Instance.GetMaximumFilenameLength()).Trim();
 					} else {
-					    // Reaching this branch means the filegroup has two or more par names, but
-					    // this particular item may have none of its own in PathParFiles.
+					    // Reaching this branch means the filegroup has two or more par names and
+					    // this particular item has at least one of its own in PathParFiles.
 					    string path = item.PathParFiles[0];
 					    string parBaseName = Par2Util.GetBasename(FileNameUtil.GetFilenameWithoutFolder(path));
 						// Ten characters are kept free for the appended " (CD n)" or base-name
