@@ -111,7 +111,8 @@ public class SearchResultDatabase {
             availableLength += (long)(par.Article.Size * 0.97);
         }
 
-        availableLength += task.ParRepairStatus.FoundRecoveryBytes;
+        if (task.ParRepairStatus != null)
+            availableLength += task.ParRepairStatus.FoundRecoveryBytes;
 
         if (totalLength == 0)
             return 0;
@@ -363,9 +364,9 @@ public class SearchResultDatabase {
             FileEntry file = GetFileEntry(desc);
             foreach (ArticleEntry ae in file.ArticleEntries) {
                 if (ae.Article == article) {
-                    // Update's parameters are (downloaded, used), so bytesUsed fills the
-                    // downloaded slot and the article size fills the used slot.
-                    GetRating(ae.Signature).Update(bytesUsed, article.Size);
+                    // Update's parameters are (downloaded, used), so the article size fills the
+                    // downloaded slot and bytesUsed fills the used slot.
+                    GetRating(ae.Signature).Update(article.Size, bytesUsed);
                     // Returning right after Remove keeps the foreach from continuing over the
                     // modified list.
                     file.ArticleEntries.Remove(ae);
@@ -376,7 +377,7 @@ public class SearchResultDatabase {
 
         foreach (ParEntry pe in parFiles) {
             if (pe.Article == article) {
-                GetRating(pe.Signature).Update(bytesUsed, article.Size);
+                GetRating(pe.Signature).Update(article.Size, bytesUsed);
                 parFiles.Remove(pe);
                 return;
             }
