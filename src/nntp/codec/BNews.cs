@@ -92,6 +92,9 @@ namespace NntpApp.nntp.codec {
     public override void Decode(DecoderFileInfo info, Stream stream) {
       while (this.lineIndex < lines.Length) {
         string line = lines[this.lineIndex++];
+        string trimmed = line.Trim();
+        if (trimmed.StartsWith("<<EPST") || trimmed.EndsWith("!EPST>>"))
+          break;
         byte[] input = new byte[line.Length];
         for (int idx = 0; idx < input.Length; idx++)
           input[idx] = (byte)line[idx];
