@@ -115,7 +115,7 @@ namespace NntpApp.nntp.codec
 
 			// The line must hold at least the length character plus the encoded data; otherwise it
 			// is treated as the end of the data.
-			if (line.Length < 1 + len * 4 / 3)
+			if (line.Length < 1 + (len * 4 + 2) / 3)
 				return false;
 			
 			int outCount = 0, linePos = 1;
