@@ -125,13 +125,14 @@ namespace NntpApp.nntp.newzbin
         }
 
 		/// <summary>
-		/// ConvertToFilegroup returns null for an NZB with no files, and group.Title would then
-		/// throw here.
+		/// ConvertToFilegroup returns null for an NZB with no files, and nothing is shown
+		/// then.
 		/// </summary>
 		public static void ImportNewzbinFiles(NewzbinFile file, string filename)
 		{
 			String groupName;
 			Filegroup group = NewzbinUtil.ConvertToFilegroup(file, filename, out groupName);
+			if (group == null) return;
 			AppCommands.Instance.ShowFilegroupFiles(groupName, group, group.Title, FilegroupView.Files);
 		}
         private delegate void ShowArticlesDlg(String groupName, Filegroup thread, String title);
