@@ -23,7 +23,16 @@ namespace NntpApp.nntp.proxy
 			int connectTimeout
 			)
 		{
-			IPAddress remoteAddress = Dns.GetHostEntry(remoteServer).AddressList[0];
+			IPAddress[] addresses = Dns.GetHostEntry(remoteServer).AddressList;
+			IPAddress remoteAddress = addresses[0];
+			foreach (IPAddress a in addresses)
+			{
+				if (a.AddressFamily == AddressFamily.InterNetwork)
+				{
+					remoteAddress = a;
+					break;
+				}
+			}
 
 			TcpClient client = null;
 			NetworkStream stream = null;
