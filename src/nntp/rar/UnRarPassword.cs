@@ -233,14 +233,14 @@ namespace NntpApp.nntp.rar
 
       private string FindPassword(string[] pwds)
       {
-        // Starts true but is set false before any use inside the loop, so a password found here is
-        // always marked submittable; the isLocal name does not reflect that.
+        // Passwords found here come from the local cache or the server, so they are never marked
+        // submittable.
         bool isLocal = true;
         if (pwds != null)
         {
           foreach (string pwd in pwds)
           {
-            isLocal = false;
+            isLocal = true;
             if (StringUtil.IsNotEmpty(pwd) && !main.triedPasswords.Contains(pwd))
             {
               main.allowSubmitPassword = !isLocal ? pwd : null;
