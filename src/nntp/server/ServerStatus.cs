@@ -241,7 +241,7 @@ namespace NntpApp.nntp.server
                 percent = -1;
             else if (sizeLeft <= 10 * 1000 * 1000 && this.windowPercent == -1)
             {
-                percent = -1;
+                percent = 0;
                 this.windowBytesStarted = bytesReceived;
                 this.windowBytesFinished = bytesReceived + sizeLeft;
             }
@@ -272,14 +272,14 @@ namespace NntpApp.nntp.server
                     percent = -1;
             }
 
-            // 0% is reported as hidden, so a freshly opened window shows no bar.
-            if (percent == 0)
-                percent = -1;
-
             if (percent != this.windowPercent)
             {
                 this.windowPercent = percent;
             }
+
+            // 0% is reported as hidden, so a freshly opened window shows no bar.
+            if (percent == 0)
+                percent = -1;
 
             rawPercent = percent;
             if (sizeLeft > 0 && this.windowBytesFinished > this.windowBytesStarted)
