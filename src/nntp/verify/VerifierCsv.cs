@@ -54,8 +54,15 @@ namespace NntpApp.nntp.verify
             vfi.Filename = vals[0];
             vfi.Size = StringUtil.ToLong(vals[1], 0);
             vfi.IsCRC = true;
-            // Throws on a CRC field that is not valid hex.
-            vfi.CRC = Convert.ToInt32(vals[2], 16);
+            // A CRC field that is not valid hex makes the line undecodable.
+            try
+            {
+                vfi.CRC = Convert.ToInt32(vals[2], 16);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
             if (vals.Length >= 4)
                 vfi.Comment = vals[3];
             return vfi;
