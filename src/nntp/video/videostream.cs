@@ -209,7 +209,12 @@ namespace NntpApp.nntp.video {
                     if (timeoutNoData > 0 && !finished) {
                         // Monitor.Wait releases the lock while waiting, so SetItems, SetFinished
                         // or Reset can pulse this waiting reader.
+                        var waitItem = currentItem;
                         Monitor.Wait(this, (int)timeoutNoData);
+                        if (currentItem != waitItem) {
+                            // The position was moved while waiting; advance from the new position.
+                            continue;
+                        }
                         timeout = currentItem >= items.Count;
                     }
                     if (timeout) {
