@@ -323,7 +323,7 @@ namespace NntpApp.par {
 				ProcessParFile(file);
 
 			LocalFile localFile = GetLocalFile(file);
-			if (localFile.CheckedData)
+			if (localFile.CheckedData || fileDescriptions == null)
 				return;
 			try {
 				_FileTest(localFile, file);
