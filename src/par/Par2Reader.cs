@@ -96,7 +96,14 @@ namespace NntpApp.par
 				if (!FindPacketStart(searching))
 					return null;
 				firstPacket = false;
-				packet = ReadPacketHeader();
+				try
+				{
+					packet = ReadPacketHeader();
+				}
+				catch (EndOfStreamException)
+				{
+					return null;
+				}
 				if (!IsPacketValid(packet))
 				{
 					stream.Seek(packet.OffsetBody, SeekOrigin.Begin);
