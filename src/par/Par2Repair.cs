@@ -258,7 +258,7 @@ namespace NntpApp.par
         /// </summary>
         private void CheckNewIFSC()
         {
-            if (newIFSCPackets.Count == 0 || fileDescriptions == null) return;
+            if (newIFSCPackets == null || newIFSCPackets.Count == 0 || fileDescriptions == null) return;
             try
             {
                 InitFileScanner();
