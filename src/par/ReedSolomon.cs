@@ -429,7 +429,7 @@ namespace NntpApp.par
 				// The open stream is reused while consecutive slices come from the same file.
 				if (loadFile != path) {
 					CloseLoadFile();
-					loadStream = File.OpenRead(path);
+					loadStream = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 					loadFile = path;
 				}
 
@@ -466,14 +466,17 @@ namespace NntpApp.par
 
 		private void CloseSaveFile()
 		{
-			if (saveStream != null) {
-				try {
-					saveStream.Close();
-				} catch (Exception) {
-				}
-			}
+			Stream s = saveStream;
+			string f = saveFile;
 			saveStream = null;
 			saveFile = null;
+			if (s != null) {
+				try {
+					s.Close();
+				} catch (Exception ex) {
+					throw new WriteFileException(f, ex);
+				}
+			}
 		}
 
 		private void SaveSlice(byte[] sliceData, SliceLocator.SliceInfo slice)
