@@ -254,11 +254,11 @@ namespace NntpApp.task
 				if (queue.Count == 0)
 					return null;
 
-				// Only the last running task's value survives this loop. When it is positive and
+				// The connections of all running tasks are summed. When the total is positive and
 				// at least Settings.MaxConnections, no new task starts.
 				int maxConnections = 0;
 				foreach (Task task in running)
-					maxConnections = task.GetMaxConnections();
+					maxConnections += task.GetMaxConnections();
 				if (maxConnections > 0 && maxConnections >=
 					Settings.MaxConnections)
 					return null;
