@@ -142,10 +142,10 @@ namespace NntpApp.util {
 			rp = subject.LastIndexOf(".r");
 			if (rp != -1) {
 				rp+=".r".Length;
-				if (rp >= (subject.Length - 1)) return false;
 				//aaa.r01, aaa.r02, aaa.r98, aaa.r99, aaa.r001 etc
-				return char.IsDigit(subject, rp) && 
-					char.IsDigit(subject, rp+1);
+				if (rp < (subject.Length - 1) &&
+					char.IsDigit(subject, rp) && 
+					char.IsDigit(subject, rp+1)) return true;
 			} 
 			//for binsearch.info: .006 "File9.zip"
 			for (int i=0;i<subject.Length-4;i++) {
