@@ -30,7 +30,7 @@ namespace NntpApp.util {
 		}
 
 		public static void SaveStringToFile(string str, string path, Encoding encoding) {
-			StreamWriter writer = File.CreateText(path);
+			StreamWriter writer = new StreamWriter(path, false, encoding);
 			try {
 				writer.Write(str);
 			} finally {
