@@ -105,12 +105,18 @@ namespace NntpApp.util
 
 		public override bool Equals(object obj)
 		{
-			return dictionary.Equals(((Set<T>)obj).dictionary);
+			Set<T> other = obj as Set<T>;
+			if (other == null || other.Count != Count)
+				return false;
+			foreach (T t in other)
+				if (!Contains(t))
+					return false;
+			return true;
 		}
 
 		public override int GetHashCode()
 		{
-			return dictionary.GetHashCode();
+			return Count;
 		}
 
 		/// <summary>
