@@ -248,7 +248,7 @@ namespace NntpApp.util
 				if (bi == b.Length)
 					return 1;
 				char bch = b[bi ++];
-				if (ach == bch)
+				if (ach == bch && !char.IsDigit(ach))
 					continue;
 				if (char.IsDigit(ach) && char.IsDigit(bch)) {
 					long ai2 = ExtractNum(a, ref ai);
