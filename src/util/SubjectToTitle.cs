@@ -37,7 +37,7 @@ namespace NntpApp.util
 			List<string> wordList = Tokenize(subject);
 			foreach (string word in wordList) {
 				if (word == "-")
-					dash = true;
+					dash = result.Length > 0;
 				else if (!IsStopWord(word)) {
 					if (result.Length > 0) {
 						if (dash) {

@@ -40,6 +40,7 @@ namespace NntpApp.Tests
 			Assert.Equal("Great Holiday Pictures - Beach",
 				SubjectToTitle.Convert("[REQ] Great Holiday Pictures - - Beach yEnc (1/3)"));
 			Assert.Equal("short yEnc", SubjectToTitle.Convert("  short yEnc "));
+			Assert.Equal("Great Holiday Pictures", SubjectToTitle.Convert("- Great Holiday Pictures yEnc"));
 		}
 	}
 }
