@@ -113,9 +113,9 @@ namespace NntpApp.util {
 	  
 #if V20
 #else
-	  public override bool CanTimeout { get { return true; } }
-	  public override int ReadTimeout { get { return base.ReadTimeout; } set { base.ReadTimeout = value; } }
-	  public override int WriteTimeout { get { return base.WriteTimeout; } set { base.WriteTimeout = value; } }
+	  public override bool CanTimeout { get { return parent.CanTimeout; } }
+	  public override int ReadTimeout { get { return parent.ReadTimeout; } set { parent.ReadTimeout = value; } }
+	  public override int WriteTimeout { get { return parent.WriteTimeout; } set { parent.WriteTimeout = value; } }
 #endif
 
 	}
