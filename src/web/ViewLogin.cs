@@ -91,6 +91,6 @@ namespace NntpApp.web
         }
 
         private string NormalizeUsername(string str) { return (str == null) ? string.Empty : str.Trim().ToLower(); }
-        private string NormalizePassword(string str) { return (str == null) ? string.Empty : str.Trim().ToLower(); }
+        private string NormalizePassword(string str) { return (str == null) ? string.Empty : str.Trim(); }
     }
 }

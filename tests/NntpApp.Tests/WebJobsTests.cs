@@ -64,6 +64,8 @@ namespace NntpApp.Tests
 
 				// local auto-login once an account is stored
 				Assert.StartsWith("HTTP/1.1 200", Get("/newsgroups"));
+				// the password's case counts
+				Assert.Contains("<p class=\"error\">", Post("/login", "username=sample&password=SAMPLE-PASS&r=/"));
 			}
 			finally
 			{
