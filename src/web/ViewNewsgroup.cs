@@ -87,7 +87,7 @@ namespace NntpApp.web
 			Template template = ctx.GetTemplate("newsgroup");
 			string view = ctx.GetParam("view");
 			if (StringUtil.IsEmpty(view))
-				view = GetDefaultView(newsgroup);
+				view = GetView(newsgroup);
 			// Stores the chosen view for this newsgroup even when it came from the default, so the
 			// view is remembered on later visits.
 			AppConfig.Instance.SetWebNewsgroupView(newsgroup, view);

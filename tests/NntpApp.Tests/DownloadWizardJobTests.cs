@@ -94,7 +94,7 @@ namespace NntpApp.Tests
 		/// </summary>
 		static void StartWizard(string group)
 		{
-			string filegroup = "/filegroup/" + Regex.Match(TestWeb.Page("/newsgroup/" + group),
+			string filegroup = "/filegroup/" + Regex.Match(TestWeb.Page("/newsgroup/" + group + "?view=top_filegroups"),
 				"href=\"/filegroup/(\\d+)\\?view=files\">sample-archive<").Groups[1].Value + "?view=wizard";
 			// the page asks to wait while the wizard looks into the set's par2 file
 			string item = null;

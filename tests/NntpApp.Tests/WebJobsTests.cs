@@ -34,7 +34,7 @@ namespace NntpApp.Tests
 		/// <summary>The filegroup TITLE of alt.binaries.sample (alt.binaries.sample.repair has one of that title too).</summary>
 		static string FilegroupID(string title)
 		{
-			string page = Get("/newsgroup/alt.binaries.sample");
+			string page = Get("/newsgroup/alt.binaries.sample?view=top_filegroups");
 			return Regex.Match(page, "/filegroup/(\\d+)\\?view=files\">" + title + "<").Groups[1].Value;
 		}
 
@@ -120,6 +120,8 @@ namespace NntpApp.Tests
 			string files = Get("/newsgroup/alt.binaries.sample?view=files&page=1");
 			Assert.Contains("sample-archive.part1.rar", files);
 			Assert.Contains("sample-data.bin", files);
+			// without a view the group opens in the one chosen last
+			Assert.Contains("sample-archive.part1.rar", Get("/newsgroup/alt.binaries.sample"));
 
 			string images = Get("/newsgroup/alt.binaries.sample.pictures?view=images");
 			Assert.Equal(2, Regex.Matches(images, "<img src=\"/t/\\d+\"").Count);
