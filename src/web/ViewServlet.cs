@@ -29,7 +29,7 @@ namespace NntpApp.web
 				
 			if (WebSession.CheckLogin(req, res) == false)
 			{
-				res.SetStatus(301, "Redirect");
+				res.SetStatus(302, "Found");
 				res.Header["Location"] = "/login";
 				return;
 			}
