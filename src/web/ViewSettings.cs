@@ -241,7 +241,9 @@ namespace NntpApp.web
 				// If no port is sent, 1080 is stored.
 				config.ProxyPort = ctx.GetParamInt("port", 1080);
 				config.ProxyLogin = ctx.GetParam("username", String.Empty);
-				config.ProxyPassword = ctx.GetParam("password", String.Empty);
+				string proxyPassword = ctx.GetParam("password", String.Empty);
+				// A password made only of '*' is the placeholder this form shows, so the stored one is kept.
+				if (!IsFillerPassword(proxyPassword)) config.ProxyPassword = proxyPassword;
 				config.ProxyType = GetProxyTypeFromString(ctx.GetParam("proxytype"));
 
 				string server = ctx.GetParam("server");
@@ -262,7 +264,7 @@ namespace NntpApp.web
 		    ctx.Set("server", config.ProxyServer);
 		    ctx.Set("port", config.ProxyPort.ToString());
 		    ctx.Set("username", config.ProxyLogin);
-		    ctx.Set("password", config.ProxyPassword);
+		    ctx.Set("password", GetFillerPassword(config.ProxyPassword));
 		}
 		
 		private void ViewWeb(WebContext ctx)

@@ -50,8 +50,12 @@ namespace NntpApp.Tests
 				Assert.False(SpeedLimitController.Instance.IsEnabled());
 				Assert.Equal(5, AppConfig.Instance.GetNntpConnections());
 
-				reply = TestWeb.Post("/settings?page=proxyserver", "save=Save&proxytype=http&server=127.0.0.1&port=3128");
+				reply = TestWeb.Post("/settings?page=proxyserver", "save=Save&proxytype=http&server=127.0.0.1&port=3128&username=user&password=secret");
 				Assert.Contains("class=\"info\"", reply);
+				// the page shows the stored password as stars, and saving the stars keeps it
+				Assert.DoesNotContain("secret", reply);
+				TestWeb.Post("/settings?page=proxyserver", "save=Save&proxytype=http&server=127.0.0.1&port=3128&username=user&password=******");
+				Assert.Equal("secret", AppConfig.Instance.ProxyConfig.ProxyPassword);
 				Assert.Equal(ProxyType.Http, SocketFactory.Instance.ProxyConfig.ProxyType);
 				Assert.Equal(3128, SocketFactory.Instance.ProxyConfig.ProxyPort);
 				TestWeb.Post("/settings?page=proxyserver", "save=Save&proxytype=proxy_none&server=&port=1080");
