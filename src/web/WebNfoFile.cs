@@ -54,13 +54,19 @@ namespace NntpApp.web
 
           int i2 = i1 + skip;
           if (i2 >= line.Length)
+          {
+            line = null;
             break;
+          }
           
           line = line.Substring(i2);
         }
 
-        EncodeA(buf, line);
-        buf.Append("\r\n");
+        if (line != null)
+        {
+          EncodeA(buf, line);
+          buf.Append("\r\n");
+        }
       }
       return buf.ToString();
     }

@@ -88,5 +88,14 @@ namespace NntpApp.Tests
 			Assert.Contains("href=\"/res/" + WebTheme.Current.ID + "/style.css\"", response);
 			Assert.EndsWith("</html>\n", response);
 		}
+
+		[Fact]
+		public void NfoTextSplitsALineOf140CharactersWithoutRepeatingIt()
+		{
+			// WebNfoFile is internal: reached as NfoViewer and ViewFilegroup call it
+			System.Reflection.MethodInfo convert = typeof(WebPage).Assembly.GetType("NntpApp.web.WebNfoFile").GetMethod("Convert");
+			string line = new string('x', 140);
+			Assert.Equal(line + "\r\nend\r\n", convert.Invoke(null, new object[] { Encoding.ASCII.GetBytes(line + "\r\nend") }));
+		}
 	}
 }
