@@ -17,6 +17,19 @@ namespace NntpApp.web
         private static object syncInitSessionID = new object();
         private static string sessionID = null;
         private static bool initEventHandler = false;
+        private static readonly string sessionSalt = CreateSessionSalt();
+
+        // ------------------------------------------------------------
+        // createSessionSalt
+        // ------------------------------------------------------------
+        private static string CreateSessionSalt()
+        {
+            byte[] salt = new byte[32];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) {
+                rng.GetBytes(salt);
+            }
+            return Convert.ToBase64String(salt);
+        }
 
         // ------------------------------------------------------------
         // WebSession
@@ -67,9 +80,9 @@ namespace NntpApp.web
         // ------------------------------------------------------------
         public static string CalcSessionID(string username, string password)
         {
-            // The ID depends only on the login, password and a fixed suffix, so it stays the same
-            // across restarts until the account changes.
-            string str = String.Format("{0}/{1}/zalrador", username, password);
+            // The ID depends on the login, password, a random per-process salt and a fixed suffix,
+            // so it stays the same until the account changes or the process restarts.
+            string str = String.Format("{0}/{1}/{2}/zalrador", username, password, sessionSalt);
             byte[] arr = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(str));
             StringBuilder builder = new StringBuilder(64);
             foreach (byte b in arr) {
