@@ -48,7 +48,7 @@ namespace NntpApp.web
             catch (WebRedirect redirect)
             {
                 ctx.ClearOutput();
-                ctx.Response.SetStatus(301, "Redirect");
+                ctx.Response.SetStatus(302, "Found");
                 ctx.Response.Header["Location"] = redirect.TargetPath;
             }
             catch (Exception error)
@@ -94,7 +94,7 @@ namespace NntpApp.web
             else if (cmd == "flatrate_on") AppCommands.Instance.SetFlatrateActivated(true, false);
             else if (cmd == "flatrate_off") AppCommands.Instance.SetFlatrateActivated(false, false);
 
-            ctx.Response.SetStatus(301, "Redirect");
+            ctx.Response.SetStatus(302, "Found");
             ctx.Response.Header["Location"] = returnUrl;
         }
 

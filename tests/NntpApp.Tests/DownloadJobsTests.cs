@@ -110,7 +110,7 @@ namespace NntpApp.Tests
 			int status;
 			string contentType;
 			TestWeb.Request("/cmd/pause_on?r=/transferlist", null, out status, out contentType);
-			Assert.Equal(301, status);
+			Assert.Equal(302, status);
 			try
 			{
 				TestWeb.Page("/newsgroup/alt.binaries.sample.music?view=files", "cmd=article.download&ID=" + mp3);

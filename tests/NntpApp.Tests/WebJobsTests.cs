@@ -48,10 +48,10 @@ namespace NntpApp.Tests
 				Assert.StartsWith("HTTP/1.1 200", failed);
 				Assert.Contains("<p class=\"error\">", failed);
 				Assert.False(AppConfig.Instance.IsAccountConfigured);
-				Assert.StartsWith("HTTP/1.1 301", Get("/newsgroups"));
+				Assert.StartsWith("HTTP/1.1 302", Get("/newsgroups"));
 
 				string ok = Post("/login", "username=sample&password=sample-pass&r=/");
-				Assert.StartsWith("HTTP/1.1 301", ok);
+				Assert.StartsWith("HTTP/1.1 302", ok);
 				Assert.Equal("/newsgroups", Header(ok, "Location"));
 				Assert.StartsWith("zalrador=" + WebSessionID(), Header(ok, "Set-Cookie"));
 
