@@ -33,7 +33,7 @@ namespace NntpApp.Tests
 			File.WriteAllText(Path.Combine(dir, "b.txt"), "123456780");
 
 			// CRC-32 of "123456789" is CBF43926.
-			var r = VerifyAll(dir, "set.sfv", "; comment\r\na.txt CBF43926\r\nb.txt cbf43926\r\nc.txt cbf43926\r\n");
+			var r = VerifyAll(dir, "set.sfv", "; comment\r\nname checksum\r\na.txt CBF43926\r\nb.txt cbf43926\r\nc.txt cbf43926\r\n");
 			Assert.Equal(VerifyStatus.Correct, r["a.txt"]);
 			Assert.Equal(VerifyStatus.Damaged, r["b.txt"]);
 			Assert.Equal(VerifyStatus.NotFound, r["c.txt"]);

@@ -35,15 +35,22 @@ namespace NntpApp.nntp.verify
 
                 string crcStr = test.Substring(index + 1, test.Length - index - 1);
                 string filename = test.Substring(0, index).Trim();
-                // Tokens shorter than 8 characters are skipped. Longer ones go to Convert and may
-                // throw, which aborts the whole list.
+                // Tokens shorter than 8 characters are skipped, and so are lines whose token is
+                // not hex.
                 if (crcStr.Length < 8 || StringUtil.IsEmpty(filename))
                     continue;
 
                 VerifyFileInfo info = new VerifyFileInfo();
                 info.Filename = filename;
                 info.IsCRC = true;
-                info.CRC = Convert.ToInt32(crcStr, 16);
+                try
+                {
+                    info.CRC = Convert.ToInt32(crcStr, 16);
+                }
+                catch (Exception)
+                {
+                    continue;
+                }
                 list.Add(info);
             }
             return list;
