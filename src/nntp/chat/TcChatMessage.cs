@@ -95,10 +95,9 @@ public class ChatUser {
         this.IsActive = false;
     }
     public override bool Equals(object obj) {
-        // This cast throws for objects that are not ChatUser, and Equals(null) throws rather than
-        // returning false.
-        ChatUser b = (ChatUser)obj;
-        return Nickname == b.Nickname;
+        // A null obj or one that is not a ChatUser is not equal.
+        ChatUser b = obj as ChatUser;
+        return b != null && Nickname == b.Nickname;
     }
     public override int GetHashCode() {
         return Nickname.GetHashCode();

@@ -40,7 +40,7 @@ namespace NntpApp.nntp.server
             public override bool Equals(object obj)
             {
                 ServerStatus.Statistics f = obj as ServerStatus.Statistics;
-                return f.FlatrateRatio == FlatrateRatio && f.BytesReceived == BytesReceived &&
+                return f != null && f.FlatrateRatio == FlatrateRatio && f.BytesReceived == BytesReceived &&
                     f.SizeLeft == SizeLeft && f.Speed == Speed && f.SpeedColor == SpeedColor && 
                     f.ProgressPercent == ProgressPercent && f.AccountStatus == AccountStatus;
             }
