@@ -61,7 +61,7 @@ namespace NntpApp.web
 		{
 			string view = ctx.GetParam("view");
 			if (StringUtil.IsEmpty(view))
-				view = GetDefaultView(newsgroup);
+				view = GetView(newsgroup);
 			if (view == ViewNewsgroup.ViewImages)
 			{
 				int date = ctx.GetParamInt("date", 0);
