@@ -78,7 +78,7 @@ namespace NntpApp.nntp.bookmark
                     Set<long> missingIDs = new Set<long>();
                     try {
                         using (RpcClient client = new RpcClient(RpcClient.ServerType.SearchAnonymous)) {
-                            client.FilegroupExists(filegroupIDs.ToArray(), out existingIDs, out missingIDs);
+                            client.FilegroupExists(filegroupIDs.ToArray(), out missingIDs, out existingIDs);
                         }
                     }
                     catch (Exception) {
@@ -89,8 +89,8 @@ namespace NntpApp.nntp.bookmark
                     if (!error) {
                         // Remove
                         List<Bookmark> removeList = new List<Bookmark>();
-                        // The set returned as existing drives which bookmarks are removed.
-                        foreach (long filegroupID in existingIDs) {
+                        // The set returned as missing drives which bookmarks are removed.
+                        foreach (long filegroupID in missingIDs) {
                             Bookmark bm = bookmarksMap[filegroupID];
                             if (bm != null) {
                                 removeList.Add(bm);
