@@ -53,8 +53,8 @@ namespace NntpApp.nntp {
 		
 		private Queue threadImages = new Queue();
 		
-		private OpenDlg hs = null;
-		private WaitDlg ht = null;
+		private OpenDlg openHandler = null;
+		private WaitDlg waitHandler = null;
 		
 		public ImageViewerList() {
 		}
@@ -68,20 +68,20 @@ namespace NntpApp.nntp {
 				OpenDlg _handler;
 				OpenDlg _oldValue;
 				do {
-					_handler = hs;
+					_handler = openHandler;
 					_oldValue = _handler;
 					_handler = (OpenDlg) Delegate.Combine(_handler, value);
-					_handler = Interlocked.CompareExchange<OpenDlg>(ref hs, _handler, _oldValue);
+					_handler = Interlocked.CompareExchange<OpenDlg>(ref openHandler, _handler, _oldValue);
 				} while (_handler != _oldValue);
 			}
 			remove {
 				OpenDlg _handler;
 				OpenDlg _oldValue;
 				do {
-					_handler = hs;
+					_handler = openHandler;
 					_oldValue = _handler;
 					_handler = (OpenDlg) Delegate.Remove(_handler, value);
-					_handler = Interlocked.CompareExchange<OpenDlg>(ref hs, _handler, _oldValue);
+					_handler = Interlocked.CompareExchange<OpenDlg>(ref openHandler, _handler, _oldValue);
 				} while (_handler != _oldValue);
 			}
 		}
@@ -91,20 +91,20 @@ namespace NntpApp.nntp {
 				WaitDlg _handler;
 				WaitDlg _oldValue;
 				do {
-					_handler = ht;
+					_handler = waitHandler;
 					_oldValue = _handler;
 					_handler = (WaitDlg) Delegate.Combine(_handler, value);
-					_handler = Interlocked.CompareExchange<WaitDlg>(ref ht, _handler, _oldValue);
+					_handler = Interlocked.CompareExchange<WaitDlg>(ref waitHandler, _handler, _oldValue);
 				} while (_handler != _oldValue);
 			}
 			remove {
 				WaitDlg _handler;
 				WaitDlg _oldValue;
 				do {
-					_handler = ht;
+					_handler = waitHandler;
 					_oldValue = _handler;
 					_handler = (WaitDlg) Delegate.Remove(_handler, value);
-					_handler = Interlocked.CompareExchange<WaitDlg>(ref ht, _handler, _oldValue);
+					_handler = Interlocked.CompareExchange<WaitDlg>(ref waitHandler, _handler, _oldValue);
 				} while (_handler != _oldValue);
 			}
 		}
@@ -115,12 +115,12 @@ namespace NntpApp.nntp {
 		/// </summary>
 		public void Clear() {
 			PreloadingCancel();
-			if (hs != null)
-				foreach (Delegate ov in hs.GetInvocationList())
-					this.OnOpen -= ((OpenDlg)ov);
-			if (ht != null)
-				foreach (Delegate ov0 in ht.GetInvocationList())
-					this.OnWait -= ((WaitDlg)ov0);
+			if (openHandler != null)
+				foreach (Delegate handler in openHandler.GetInvocationList())
+					this.OnOpen -= ((OpenDlg)handler);
+			if (waitHandler != null)
+				foreach (Delegate handler in waitHandler.GetInvocationList())
+					this.OnWait -= ((WaitDlg)handler);
 		}
 		
 		public void AddFile(string file) {
@@ -409,13 +409,13 @@ namespace NntpApp.nntp {
 								query.Add(this.list[pos+3]);
 						}
 						bool idle = true;
-						foreach (ImageItem visality in query) {
-							if (!visality.Requesting && visality.FilePath == null && visality.Article != null) {
+						foreach (ImageItem item in query) {
+							if (!item.Requesting && item.FilePath == null && item.Article != null) {
 								// The item may have been removed while its index was computed from
 								// an older snapshot, so this checks it again.
-								if (this.list.Contains(visality)) {
+								if (this.list.Contains(item)) {
 									idle = false;
-									this.DownloadImage(visality);
+									this.DownloadImage(item);
 									if (runningThreads >= MaxThreads)
 										break;
 								}
@@ -603,8 +603,8 @@ namespace NntpApp.nntp {
 					idx++;
 				size = list.Count;
 			}
-			if (this.hs != null)
-				this.hs(item == null ? null : item.FilePath, idx, size);
+			if (this.openHandler != null)
+				this.openHandler(item == null ? null : item.FilePath, idx, size);
 		}
 		
 		private void Wait(ImageItem item) {
@@ -618,8 +618,8 @@ namespace NntpApp.nntp {
 					idx++;
 				size = list.Count;
 			}
-			if (this.ht != null)
-				this.ht(idx, size);
+			if (this.waitHandler != null)
+				this.waitHandler(idx, size);
 		}
 	}
 }

@@ -545,12 +545,12 @@ namespace NntpApp.nntp
         {
             lock (cachedMessages)
             { 
-                CachedMessage jachedMessage = new CachedMessage();
-                jachedMessage.MessageID = messageID;
-                jachedMessage.Article = article;
+                CachedMessage cachedMessage = new CachedMessage();
+                cachedMessage.MessageID = messageID;
+                cachedMessage.Article = article;
                 // Entries are not checked for duplicates, so the same ID can take more than one
                 // slot. Lookups return the oldest copy.
-                cachedMessages.Add(jachedMessage);
+                cachedMessages.Add(cachedMessage);
 
                 if (cachedMessages.Count > MaxCachedMessages) cachedMessages.RemoveAt(0);
             }

@@ -47,7 +47,7 @@ namespace NntpApp.par {
 		int numSlicesRecovery = 0;
 		ReedSolomon repair;
 
-		Par1Repair.StatusChangedDlg mb;
+		Par1Repair.StatusChangedDlg statusChangedHandler;
 
 		public Par1Repair(string parFile) {
 			this.folder = FileNameUtil.GetFolder(parFile);
@@ -683,7 +683,7 @@ namespace NntpApp.par {
 			}
 			// Counts every stored recovery volume, assuming all have the same size.
 			long recoveryBytes = (long)sliceSize * exponentToRecoverySlice.Count;
-			if (mb != null) mb(status, neededRepairBytes, fileDescriptions, recoveryBytes);
+			if (statusChangedHandler != null) statusChangedHandler(status, neededRepairBytes, fileDescriptions, recoveryBytes);
 		}
 
 		/// <summary>
@@ -694,16 +694,16 @@ namespace NntpApp.par {
 			add {
 				StatusChangedDlg prev, dlg;
 				do {
-					prev = mb;
+					prev = statusChangedHandler;
 					dlg = (StatusChangedDlg)Delegate.Combine(prev, value);
-				} while (Interlocked.CompareExchange(ref mb, dlg, prev) != prev);
+				} while (Interlocked.CompareExchange(ref statusChangedHandler, dlg, prev) != prev);
 			}
 			remove {
 				StatusChangedDlg prev, dlg;
 				do {
-					prev = mb;
+					prev = statusChangedHandler;
 					dlg = (StatusChangedDlg)Delegate.Remove(prev, value);
-				} while (Interlocked.CompareExchange(ref mb, dlg, prev) != prev);
+				} while (Interlocked.CompareExchange(ref statusChangedHandler, dlg, prev) != prev);
 			}
 		}
 

@@ -19,33 +19,34 @@ namespace NntpApp.par
 		public delegate void StatusChangedDlg(RepairStatus status, long neededRepairBytes, List<FileDescription> fileDescriptions, long foundRecoveryBytes);
 
         /// <summary>
-        /// Lock-free add and remove: the combined delegate is swapped in only if mc is still the
-        /// value read. Otherwise the loop retries, so concurrent subscribers are not lost.
+        /// Lock-free add and remove: the combined delegate is swapped in only if
+        /// statusChangedHandler is still the value read. Otherwise the loop retries, so concurrent
+        /// subscribers are not lost.
         /// </summary>
         public event StatusChangedDlg StatusChanged
         {
             add
             {
-                StatusChangedDlg inA, inB;
+                StatusChangedDlg current, updated;
                 do
                 {
-                    inA = mc;
-                    inB = (StatusChangedDlg)Delegate.Combine(inA, value);
+                    current = statusChangedHandler;
+                    updated = (StatusChangedDlg)Delegate.Combine(current, value);
                 }
                 while (!ReferenceEquals(
-                           Interlocked.CompareExchange(ref mc, inB, inA), inA));
+                           Interlocked.CompareExchange(ref statusChangedHandler, updated, current), current));
 
             }
             remove
             {
-                StatusChangedDlg inA, inB;
+                StatusChangedDlg current, updated;
                 do
                 {
-                    inA = mc;
-                    inB = (StatusChangedDlg)Delegate.Remove(inA, value);
+                    current = statusChangedHandler;
+                    updated = (StatusChangedDlg)Delegate.Remove(current, value);
                 }
                 while (!ReferenceEquals(
-                           Interlocked.CompareExchange(ref mc, inB, inA), inA));
+                           Interlocked.CompareExchange(ref statusChangedHandler, updated, current), current));
             }
         }
         public Par2Repair(string parFile)
@@ -499,7 +500,7 @@ namespace NntpApp.par
         private Map<string, FileVersion> usedFiles = new Map<string, FileVersion>();
 
         public ProgressStatus Progress = new ProgressStatus();
-		private StatusChangedDlg mc;
+		private StatusChangedDlg statusChangedHandler;
         private string initialParFile;
         private string folder;
         private MD5Hash recoverySetID;
@@ -1101,8 +1102,8 @@ namespace NntpApp.par
             // Counted from the map, so it matches numSlicesRecovery while the two stay in step.
             long foundRecoveryBytes = sliceSize * (long)exponentToRecoverySlice.Count;
 
-            if (mc != null)
-                mc(status, neededRepairBytes, fileDescriptions, foundRecoveryBytes);
+            if (statusChangedHandler != null)
+                statusChangedHandler(status, neededRepairBytes, fileDescriptions, foundRecoveryBytes);
 
             long totalLength = 0;
             if (fileDescriptions != null)

@@ -95,18 +95,18 @@ namespace NntpApp.nntp.autodl
 		}
         #region event
 		public delegate void CancelDlg();
-		private CancelDlg ka = null;
+		private CancelDlg canceledHandler = null;
 		public event CancelDlg OnCanceled // make it synchronized
 		{
 			add					{ CancelDlg handler, newHandler;
 							      // Lock-free subscribe: retry the combine until no other thread
 							      // replaced the handler list in between, so concurrent adds are
 							      // not lost.
-							      do{ handler = ka; newHandler = (CancelDlg)Delegate.Combine(handler, value); }while(Interlocked.CompareExchange(ref ka, newHandler, handler) != handler); }
+							      do{ handler = canceledHandler; newHandler = (CancelDlg)Delegate.Combine(handler, value); }while(Interlocked.CompareExchange(ref canceledHandler, newHandler, handler) != handler); }
 			remove				{ CancelDlg handler, newHandler;
 							      // Same compare-and-swap loop as add, so a concurrent add and
 							      // remove cannot overwrite each other.
-							      do{ handler = ka; newHandler = (CancelDlg)Delegate.Remove(handler, value); }while(Interlocked.CompareExchange(ref ka, newHandler, handler) != handler); }
+							      do{ handler = canceledHandler; newHandler = (CancelDlg)Delegate.Remove(handler, value); }while(Interlocked.CompareExchange(ref canceledHandler, newHandler, handler) != handler); }
 		}
         #endregion
 		#region init
@@ -704,7 +704,7 @@ namespace NntpApp.nntp.autodl
 		{
 			// Handler exceptions are swallowed so a failing subscriber cannot break the caller
 			// that fires the cancel.
-			try { if (ka != null) ka(); } catch(Exception){}
+			try { if (canceledHandler != null) canceledHandler(); } catch(Exception){}
 		}
 		public void DeleteTempFiles()
 		{

@@ -45,12 +45,12 @@ namespace NntpApp.nntp.chat {
 		public static string GetNickname() {
 			// An unset nickname is replaced by the anonymous resource and saved, which
 			// IsValidNickname then rejects.
-			string none = AppConfig.Instance.GetString("Chat.Nickname");
-			if(StringUtil.IsEmpty(none)) {
-				none = resources["username_anonymous"];
-				AppConfig.Instance.Set("Chat.Nickname", none);
+			string nickname = AppConfig.Instance.GetString("Chat.Nickname");
+			if(StringUtil.IsEmpty(nickname)) {
+				nickname = resources["username_anonymous"];
+				AppConfig.Instance.Set("Chat.Nickname", nickname);
 			}
-			return none;
+			return nickname;
 		}
 
 		public static string CheckNickname(string nickname) {
@@ -86,13 +86,13 @@ namespace NntpApp.nntp.chat {
 		}
 
 		public static bool IsValidNickname() {
-			string none = GetNickname();
-			if(StringUtil.IsEmpty(none)) return false;
+			string nickname = GetNickname();
+			if(StringUtil.IsEmpty(nickname)) return false;
 
-			none = NormalizeNickname(none);
-			if(StringUtil.IsEmpty(none)) return false;
+			nickname = NormalizeNickname(nickname);
+			if(StringUtil.IsEmpty(nickname)) return false;
 
-			if(IsAnonymous(none)) return false;
+			if(IsAnonymous(nickname)) return false;
 			return true;
 		}
 
