@@ -82,8 +82,7 @@ namespace NntpApp.nntp.bookmark
             string path = Path.Combine(Program.CfgPath, "bookmarks.xml");
             if (File.Exists(path))
             {
-                object filter = this;
-                Monitor.Enter(filter);
+                Monitor.Enter(this);
                 try
                 {
                     BookmarkWrapper wrapper = (BookmarkWrapper) XmlSerialize.Load(path, typeof(BookmarkWrapper));
@@ -94,7 +93,7 @@ namespace NntpApp.nntp.bookmark
                 }
                 finally
                 {
-                    Monitor.Exit(filter);
+                    Monitor.Exit(this);
                 }
                 Save();
                 File.Delete(path);
@@ -138,8 +137,7 @@ namespace NntpApp.nntp.bookmark
         /// </summary>
         public List<Bookmark> GetList()
         {
-            object list = this;
-            lock (list)
+            lock (this)
             {
                 return new List<Bookmark>(this.list);
             }
@@ -147,27 +145,25 @@ namespace NntpApp.nntp.bookmark
 
         public List<Bookmark> GetList(BookmarkType type)
         {
-            List<Bookmark> list = new List<Bookmark>();
-            object obj2 = this;
-            lock (obj2)
+            List<Bookmark> result = new List<Bookmark>();
+            lock (this)
             {
                 foreach (Bookmark bookmark in this.list)
                 {
                     if (bookmark.TargetType == type)
                     {
-                        list.Add(bookmark);
+                        result.Add(bookmark);
                     }
                 }
-                return list;
+                return result;
             }
         }
 
         public List<Bookmark> GetListFiltered()
         {
-            object list = this;
-            lock (list)
+            lock (this)
             {
-                List<Bookmark> list2 = new List<Bookmark>(this.list);
+                List<Bookmark> filtered = new List<Bookmark>(this.list);
                 // With the erotic filter on, every SearchImage bookmark is dropped from the copy;
                 // the stored list is untouched.
                 if (AppConfig.Instance.GetFilterErotic())
@@ -175,26 +171,25 @@ namespace NntpApp.nntp.bookmark
                     Bookmark item;
                     // Find returns the first match each pass, so the loop runs until no
                     // SearchImage bookmark remains.
-                    while ((item = list2.Find(x => x.TargetType == BookmarkType.SearchImage)) != null)
+                    while ((item = filtered.Find(x => x.TargetType == BookmarkType.SearchImage)) != null)
                     {
-                        list2.Remove(item);
+                        filtered.Remove(item);
                     }
                 }
-                return list2;
+                return filtered;
             }
         }
 
         private void Load()
         {
-            object filter = this;
-            Monitor.Enter(filter);
+            Monitor.Enter(this);
             try
             {
                 SerializeUtil.Load(this, path, false);
             }
             finally
             {
-                Monitor.Exit(filter);
+                Monitor.Exit(this);
             }
         }
 
@@ -217,15 +212,14 @@ namespace NntpApp.nntp.bookmark
 
         private void Save()
         {
-            object filter = this;
-            Monitor.Enter(filter);
+            Monitor.Enter(this);
             try
             {
                 SerializeUtil.Save(this, path, true);
             }
             finally
             {
-                Monitor.Exit(filter);
+                Monitor.Exit(this);
             }
         }
 
