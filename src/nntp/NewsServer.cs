@@ -194,10 +194,10 @@ namespace NntpApp.nntp
                 this.ConnectionID = ID.ToString();
             else
             {
-                NewsServerAddress addx = this.Addresses[0];
+                NewsServerAddress address = this.Addresses[0];
                 // For example, ID 5 with news.example:563 over SSL gives
                 // "5|news.example|563|True". Only the first address is used.
-                this.ConnectionID = ID + "|" + addx.Host + "|" + addx.Port + "|" + addx.SSL;
+                this.ConnectionID = ID + "|" + address.Host + "|" + address.Port + "|" + address.SSL;
             }
         }
 

@@ -76,7 +76,7 @@ namespace NntpApp.par
 				for (int i = 0; i < file.NumberOfFiles; i++) {
 					FileDescription entry = new FileDescription();
 					long len = GetLong();
-					long boo = GetLong();
+					long status = GetLong();
 					entry.FileLength = GetLong();
 					entry.FileHash = GetMD5Hash();
 					entry.FileHash16K = GetMD5Hash();
@@ -84,7 +84,7 @@ namespace NntpApp.par
 					// two-byte characters.
 					entry.FileName = GetUnicodeString((int)(len - 56) / 2);
 					entry.FileNameOriginal = entry.FileName;
-					entry.IsRecoverable = (boo & 0x1) != 0;
+					entry.IsRecoverable = (status & 0x1) != 0;
                     if (entry.IsRecoverable) {
 						entry.SliceStartNumber = sliceNumber++;
 					}

@@ -612,7 +612,7 @@ namespace NntpApp.web
         public static List<Article> FindArticlesByID(List<String> list)
         {
             List<Article> al = new List<Article>();
-            List<long> arr2 = new List<long>();
+            List<long> uncachedIDs = new List<long>();
             foreach (string str in list) {
                 // Only IDs of the form "u" followed by a number are looked up; other forms are
                 // skipped without error.
@@ -631,24 +631,24 @@ namespace NntpApp.web
                 }
                 // IDs not in the cache are collected without duplicates, so the remote service is
                 // asked for each one at most once.
-                if (!arr2.Contains(ID)) {
-                    arr2.Add(ID);
+                if (!uncachedIDs.Contains(ID)) {
+                    uncachedIDs.Add(ID);
                 }
             }
-            if (arr2.Count > 0) {
-                List<Article> list3;
+            if (uncachedIDs.Count > 0) {
+                List<Article> fetched;
                 // All cache misses go to the remote service in a single batched call. The client
                 // is disposed before the results are cached.
                 using (RpcClient client = new RpcClient(RpcClient.ServerType.SearchAnonymous)) {
-                    list3 = client.GetArticles(arr2.ToArray());
+                    fetched = client.GetArticles(uncachedIDs.ToArray());
                 }
-                foreach (Article article2 in list3) {
+                foreach (Article article in fetched) {
                     // Fetched articles are cached so that later lookups skip the remote call.
-                    WebCache.Instance.SetArticle(article2);
+                    WebCache.Instance.SetArticle(article);
                 }
                 // The result lists cache hits first and fetched articles after them, so its order
                 // need not match the input order.
-                al.AddRange(list3);
+                al.AddRange(fetched);
             }
             return al;
         }

@@ -335,15 +335,15 @@ namespace NntpApp.nntp.server
 			return results;
 		}
 
-		private List<Newsgroup> ConvertToNewsgroups(List<ServerGroup> uxgroups)
+		private List<Newsgroup> ConvertToNewsgroups(List<ServerGroup> serverGroups)
 		{
 			// Null is kept distinct from an empty list so the caller can substitute its own empty
 			// list.
-			if (uxgroups == null)
+			if (serverGroups == null)
 				return null;
 
 			List<Newsgroup> groups = new List<Newsgroup>();
-			foreach (ServerGroup serverGroup in uxgroups)
+			foreach (ServerGroup serverGroup in serverGroups)
 				groups.Add(serverGroup.ToNewsgroup());
 			return groups;
 		}

@@ -73,7 +73,7 @@ namespace NntpApp.nntp.verify
             // file.
             if (fileEntrySize < 56 || fileEntrySize > stream.Length - offset)
                 throw new Exception("Invalid file entry size: " + fileEntrySize);
-            long durationFile = ParUtil.ReadQWord(stream);
+            long status = ParUtil.ReadQWord(stream);
 
             fileInfo.IsSize = true;
             fileInfo.Size = ParUtil.ReadQWord(stream);
@@ -84,9 +84,9 @@ namespace NntpApp.nntp.verify
 
             // The remainder of the entry is the name in 16-bit little-endian units. For example, a
             // size of 76 leaves (76-56)/2 = 10 characters.
-            long bytesLeft = (fileEntrySize - 56) / 2;
+            long nameLength = (fileEntrySize - 56) / 2;
             StringBuilder str = new StringBuilder();
-            for (int i = 0; i < bytesLeft; i++)
+            for (int i = 0; i < nameLength; i++)
             {
                 char ch = (char) stream.ReadByte();
                 ch |= (char)(stream.ReadByte() << 8);
