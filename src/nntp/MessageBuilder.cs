@@ -78,7 +78,7 @@ namespace NntpApp.nntp {
 		public string[] GetResult() {
 			this.SetOtherHeaders();
 			List<string> result = new List<string>();
-			List<string> names = new List<string>((IEnumerable<string>)header.GetNames());
+			List<string> names = new List<string>(header.GetNames());
 			names.Sort(new SortHeader());
 			foreach (string headerName in names) {
 				string name = headerName;

@@ -200,7 +200,7 @@ namespace NntpApp.par
             FileVersion version;
             foreach (string file in usedFiles.Keys)
             {
-                version = (FileVersion)usedFiles[file];
+                version = usedFiles[file];
                 if (version.IsChanged())
                     changedFiles.Add(file);
             }
@@ -411,7 +411,7 @@ namespace NntpApp.par
         }
         private FileDescription GetFileDescription(MD5Hash fileID)
         {
-            return (FileDescription)fileIDToDescription[fileID];
+            return fileIDToDescription[fileID];
         }
 
         private bool AllFileDescriptionsAvailable()
@@ -574,7 +574,7 @@ namespace NntpApp.par
         private LocalFile GetLocalFile(string file)
         {
             string key = file.ToLower();
-            LocalFile lf = (LocalFile)localFiles[key];
+            LocalFile lf = localFiles[key];
             if (lf == null) localFiles[key] = lf = new LocalFile(file);
             return lf;
         }
@@ -907,7 +907,7 @@ namespace NntpApp.par
                         sliceInfo = sliceLocator.GetSlice(n);
                         // FoundSlices is keyed by global slice number, so n is used as the key,
                         // not i.
-                        List<FileDescription.Slice> slices = (List<FileDescription.Slice>)fileDesc.FoundSlices[n];
+                        List<FileDescription.Slice> slices = fileDesc.FoundSlices[n];
                         if (slices != null && slices.Count >= 1)
                         {
                             FileDescription.Slice slice = slices[0];

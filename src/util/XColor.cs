@@ -170,7 +170,7 @@ namespace NntpApp.util {
 		public override int GetHashCode() {
 			// Each channel fills its own byte of the hash, so unequal colours always get unequal
 			// hashes.
-			return (int)(R ^ G << 8 ^ B << 16 ^ A << 24);
+			return R ^ G << 8 ^ B << 16 ^ A << 24;
 		}
 		private static bool InternalAreEqual(XColor a, XColor b) {
 			return a.R == b.R && a.G == b.G && a.B == b.B && a.A == b.A;

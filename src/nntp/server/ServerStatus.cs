@@ -189,15 +189,15 @@ namespace NntpApp.nntp.server
                     if (timeLeft <= 0)
                         s.TimeLeftText = null;
                     else if (timeLeft < 60)
-                        s.TimeLeftText = Plural((int)timeLeft, "time_sec", "time_secs");
+                        s.TimeLeftText = Plural(timeLeft, "time_sec", "time_secs");
                     else if (timeLeft < 60 * 60)
-                        s.TimeLeftText = Plural((int)(timeLeft / 60), "time_min", "time_mins");
+                        s.TimeLeftText = Plural(timeLeft / 60, "time_min", "time_mins");
                     else
                     {
                         string min = resources["time_min_short"];
                         // Hours plus leftover minutes: 7500 s show 2 hours and 5 minutes.
-                        s.TimeLeftText = Plural((int)(timeLeft / (60 * 60)), "time_hour", "time_hours") + ", " +
-                            (int)((timeLeft / 60) % 60) + " " + min;
+                        s.TimeLeftText = Plural(timeLeft / (60 * 60), "time_hour", "time_hours") + ", " +
+                            ((timeLeft / 60) % 60) + " " + min;
                     }
                 }
 
