@@ -148,8 +148,7 @@ namespace NntpApp.nntp
 
 				if (Thumbnails)
 				{
-					string query = urlscheme + "t=" + EncodeNumList(ids) + "&img&ng=" + URLEncoding.Encode(Newsgroup) + "&title=" + URLEncoding.Encode(Title);
-					return query;
+					return urlscheme + "t=" + EncodeNumList(ids) + "&img&ng=" + URLEncoding.Encode(Newsgroup) + "&title=" + URLEncoding.Encode(Title);
 				}
 
 				string ret = urlscheme + "t=" + EncodeNumList(ids);

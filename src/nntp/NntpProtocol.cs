@@ -238,8 +238,7 @@ namespace NntpApp.nntp
 				Error(resources.GetString("no_posting"));
 
 			foreach(string s in header) {
-				string temp = s;
-				SendNoReply(temp, false);
+				SendNoReply(s, false);
 			}
 
 			Send(data, progress);

@@ -322,15 +322,12 @@ namespace NntpApp.util
 	{
 		public override Type BindToType(string assemblyName, string typeName)
 		{
-			Type typeToDeserialize = null;
-
 			// The assembly name recorded in the stream is replaced, so each type name is resolved
 			// against the executing assembly.
 			assemblyName = Assembly.GetExecutingAssembly().FullName;
 
-			typeToDeserialize = Type.GetType(string.Format("{0}, {1}",
+			return Type.GetType(string.Format("{0}, {1}",
 				typeName, assemblyName));
-			return typeToDeserialize;
 		}
 	}
 }

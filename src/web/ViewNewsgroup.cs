@@ -209,14 +209,13 @@ namespace NntpApp.web
 			int n = 500;
 			// Pages start at 1. Page 3 with 500 per page asks for threads from offset 1000.
 			int first = (pageNum - 1) * n;
-			int num = n;
 			RpcClient.GroupThreadsResult groupResult;
 			if (systemCategory != null)
-				groupResult = GetFilegroupsSystem(systemCategory, view, first, num);
+				groupResult = GetFilegroupsSystem(systemCategory, view, first, n);
 			else if (isCategory)
-				groupResult = GetFilegroupsVirtual(newsgroup, view, first, num);
+				groupResult = GetFilegroupsVirtual(newsgroup, view, first, n);
 			else
-				groupResult = GetFilegroups(newsgroupName, view, first, num);
+				groupResult = GetFilegroups(newsgroupName, view, first, n);
 
 			// Ceiling division: 1001 threads at 500 per page gives (1001 + 499) / 500 = 3 pages.
 			// Zero threads gives zero page links, but the selected page is still set.
@@ -511,8 +510,7 @@ namespace NntpApp.web
 			int n = 500;
 			int pageNum = ctx.GetParamInt("page", 1);
 			int first = (pageNum - 1) * n;
-			int num = n;
-			FilesResult filesResult = GetFiles(newsgroupName, first, num);
+			FilesResult filesResult = GetFiles(newsgroupName, first, n);
 			WebPaging paging = new WebPaging("page");
 			paging.SelectedItem = pageNum.ToString();
 			// 1200 files at 500 per page gives 3 page links, numbered from 1.

@@ -210,10 +210,9 @@ namespace NntpApp.web
 	    {
 	      if (StringUtil.IsEmpty(str)) return false;
 	      
-	      string pwd = str;
-	      for(int i = 0; i < pwd.Length; i++)
+	      for(int i = 0; i < str.Length; i++)
 	      {
-	        char chr = pwd[i];
+	        char chr = str[i];
 	        if (chr != '*') return false;
 	      }
 	      

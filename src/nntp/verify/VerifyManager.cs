@@ -124,8 +124,7 @@ namespace NntpApp.nntp.verify
 
         private static byte[] GetFileMD5(string file)
         {
-            byte[] crc = FileDatabase.Instance.GetMD5Hash(file, null).Data;
-            return crc;
+            return FileDatabase.Instance.GetMD5Hash(file, null).Data;
         }
 
         private static int GetFileCRC(string file)
