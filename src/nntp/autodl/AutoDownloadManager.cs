@@ -161,9 +161,9 @@ public class AutoDownloadManager : ISerializeObject
 
 		lock (this)
 		{
-			DownloadTask temp = FindTaskByRecoverySetID(task.RecoverySetID, task.OutFolderParent);
+			DownloadTask existing = FindTaskByRecoverySetID(task.RecoverySetID, task.OutFolderParent);
 
-			if (temp != null)
+			if (existing != null)
 				return false;
 
 			tasks.Add(task);

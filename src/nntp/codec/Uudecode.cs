@@ -38,7 +38,7 @@ namespace NntpApp.nntp.codec
 
 		public override bool FindStart(DecoderFileInfo info)
 		{
-			int index1 = index;
+			int startIndex = index;
 			string filename = null;
 			// Only the first 100 lines after the start index are searched for a begin line.
 			int max = Math.Min(lines.Length, index + 100);
@@ -55,7 +55,7 @@ namespace NntpApp.nntp.codec
 			// Later parts have no begin line, so a line starting with 'M' and longer than 50
 			// characters is taken as the first line of data.
 			if (info.PartIndex > 1) {
-				index = index1;
+				index = startIndex;
 				while (index < max) {
 					string line = lines[index];
 					if (StringUtil.IsNotEmpty(line) && line.StartsWith("M") && line.Length > 50) {
