@@ -7,7 +7,7 @@ using Xunit;
 namespace NntpApp.Tests
 {
 	/// <summary>
-	/// Job 16: the API servlet as APIServer serves it (on a free port here, so that a running
+	/// The API servlet as APIServer serves it (on a free port here, so that a running
 	/// program that holds 42444 does not answer instead).
 	/// </summary>
 	public class APIServerTests

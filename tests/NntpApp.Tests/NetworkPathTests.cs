@@ -8,7 +8,7 @@ using Xunit;
 namespace NntpApp.Tests
 {
 	/// <summary>
-	/// Job 17: NNTP and RPC through the proxies .ci/run starts (stubs/proxy: dante on 11080 for
+	/// NNTP and RPC through the proxies .ci/run starts (stubs/proxy: dante on 11080 for
 	/// SOCKS4/5, tinyproxy on 11888 for HTTP CONNECT), NNTP over TLS to INN's nnrpd, the speed limit.
 	/// </summary>
 	public class NetworkPathTests

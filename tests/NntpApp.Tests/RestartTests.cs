@@ -8,7 +8,7 @@ using Xunit;
 namespace NntpApp.Tests
 {
 	/// <summary>
-	/// Job 18: the program run twice on one config folder; what the first run changed comes back
+	/// The program run twice on one config folder; what the first run changed comes back
 	/// in the second.
 	/// </summary>
 	public class RestartTests

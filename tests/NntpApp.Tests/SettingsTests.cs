@@ -8,7 +8,7 @@ using Xunit;
 namespace NntpApp.Tests
 {
 	/// <summary>
-	/// Job 13: /settings?page=... saved through the program's web server.
+	/// /settings?page=... saved through the program's web server.
 	/// </summary>
 	public class SettingsTests
 	{

@@ -5,7 +5,7 @@ using Xunit;
 namespace NntpApp.Tests
 {
 	/// <summary>
-	/// Job 15: resources, thumbnails, links and the image feed through the program's web server.
+	/// Resources, thumbnails, links and the image feed through the program's web server.
 	/// </summary>
 	public class WebLinkTests
 	{
