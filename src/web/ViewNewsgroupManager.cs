@@ -272,8 +272,7 @@ namespace NntpApp.web
 					Newsgroup newsgroup = NewsgroupList.AllGroups.Find(name);
 					if (newsgroup != null)
 					{
-						if (NewsgroupList.Subscribed.Find(name) == null)
-							NewsgroupList.Subscribed.Add(newsgroup);
+						NewsgroupList.Subscribed.Add(newsgroup);
 						Category.Newsgroups.Add(name);
 					}
 				}
