@@ -30,9 +30,10 @@ namespace NntpApp.nntp
 			lock (accounts)
 			{
 				accounts.Add(account);
-				// Adding an account asks for an immediate status refresh so it can be picked soon.
-				AccountStatusUpdater.Instance.UpdateStatusNow();
 			}
+			// Adding an account asks for an immediate status refresh so it can be picked soon. The
+			// refresh takes the updater's lock and then this list's, so it runs outside the list's lock.
+			AccountStatusUpdater.Instance.UpdateStatusNow();
 		}
 
 		public int Count

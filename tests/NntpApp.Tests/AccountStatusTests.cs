@@ -40,5 +40,23 @@ namespace NntpApp.Tests
 			Assert.True(account.DownloadLimitReached);
 			Assert.False(Program.UploadAllowed);
 		}
+
+		[Fact]
+		public void AddingAnAccountKeepsTheListFreeWhileTheStatusRefreshWaits()
+		{
+			AccountManager manager = new AccountManager();
+			Thread adding = new Thread(() => manager.Add(new Account("second", "second-pass", null)));
+			// held as UpdateStatusNow holds it on a thread that an account change woke
+			lock (AccountStatusUpdater.Instance)
+			{
+				adding.Start();
+				Thread.Sleep(500);
+				Thread reading = new Thread(() => manager.Count.ToString());
+				reading.Start();
+				Assert.True(reading.Join(3000));
+			}
+			adding.Join();
+			Assert.Equal(2, manager.Count);
+		}
 	}
 }
