@@ -1,3 +1,4 @@
+using System.IO;
 using NntpApp.nntp.codec;
 using NntpApp.par;
 using NntpApp.util;
@@ -21,6 +22,20 @@ namespace NntpApp.Tests
 		public void Base64LineDecodes()
 		{
 			Assert.Equal("hello world", Base64Encoding.DecodeLine("aGVsbG8gd29ybGQ="));
+		}
+
+		[Fact]
+		public void BNewsResumedAtALaterPartWritesItsBlocks()
+		{
+			// as TaskDownload's Deserialize recreates the decoder by name for the saved part
+			Decoder decoder = Decoder.GetDecoderByName("bnews");
+			DecoderFileInfo info = new DecoderFileInfo { PartIndex = 2, PartCount = 3 };
+			decoder.Init(new string[] { "!" + new string(' ', 40), "<<EPST!>>" }, 0);
+			Assert.True(decoder.FindStart(info));
+			MemoryStream decoded = new MemoryStream();
+			decoder.Decode(info, decoded);
+			Assert.Equal(40, decoded.Length);
+			Assert.Equal(1, decoded.ToArray()[0]);
 		}
 
 		[Fact]

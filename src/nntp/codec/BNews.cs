@@ -44,11 +44,15 @@ namespace NntpApp.nntp.codec {
 
     /// <summary>
     /// Only the first part carries the BPST header; later parts decode from their given start
-    /// index.
+    /// index. A decoder that never read the header (a download resumed at a later part) has no
+    /// declared size, so it writes whole blocks.
     /// </summary>
     public override bool FindStart(DecoderFileInfo info) {
-      if (info.PartIndex > 1)
+      if (info.PartIndex > 1) {
+        if (this.filesize == 0)
+          this.filesize = int.MaxValue;
         return true;
+      }
       while (this.lineIndex < lines.Length && StringUtil.IsEmpty(lines[this.lineIndex]))
         this.lineIndex++;
       if (this.lineIndex >= lines.Length)
