@@ -61,6 +61,18 @@ namespace NntpApp.Tests
 		}
 
 		[Fact]
+		public void PartsAreFetchedAgainAfterAFetchThatFailed()
+		{
+			TestWeb.Start();
+			ServerArticle article = (ServerArticle)WebNntpUtil.FindArticleByID(TestWeb.FileID("alt.binaries.sample", "sample-data.bin"));
+			// the stand-in answers every try for a file it does not know with an error
+			ServerArticle listed = new ServerArticle { FileID = 1, TotalParts = 3, Subject = article.Subject, Newsgroup = article.Newsgroup };
+			Assert.Null(listed.GetPart(1));
+			listed.FileID = article.FileID;
+			Assert.Equal(article.GetPart(1).MessageID, listed.GetPart(1).MessageID);
+		}
+
+		[Fact]
 		public void TransferListMovesCancelsAndResumesQueuedDownloads()
 		{
 			TestWeb.Start();

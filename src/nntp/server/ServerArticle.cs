@@ -61,30 +61,29 @@ namespace NntpApp.nntp.server
 
         private void FetchParts()
         {
-            // The flag is set under the lock before fetching, so only one caller fetches; others
-            // can go on before the parts arrive and then find no part.
+            // The lock is held through the fetch, so only one caller fetches and the others wait
+            // for its parts. The flag is set when the parts arrive (InitMessageIDs).
             lock (this)
             {
                 if (LoadedParts) return;
-                LoadedParts = true;
                 if (TotalParts == 1) return;
-            }
 
-            // Up to three tries, each with a new connection; if all of them fail, the flag stays
-            // set and there is no later retry.
-            for (int i = 0; i < 3; i++)
-            {
-                using (RpcClient rpc = new RpcClient(AppConfig.Instance.IsAccountConfigured ? RpcClient.ServerType.Search : RpcClient.ServerType.SearchAnonymous))
+                // Up to three tries, each with a new connection; if all of them fail, the flag
+                // stays unset and the next call tries again.
+                for (int i = 0; i < 3; i++)
                 {
-                    try
+                    using (RpcClient rpc = new RpcClient(AppConfig.Instance.IsAccountConfigured ? RpcClient.ServerType.Search : RpcClient.ServerType.SearchAnonymous))
                     {
-                        List<ServerPart> list = rpc.GetParts(FileID);
-                        InitMessageIDs(list);
-                        break;
-                    }
-                    catch (Exception ex)
-                    {
-                        AppEvents.Error(ex);
+                        try
+                        {
+                            List<ServerPart> list = rpc.GetParts(FileID);
+                            InitMessageIDs(list);
+                            break;
+                        }
+                        catch (Exception ex)
+                        {
+                            AppEvents.Error(ex);
+                        }
                     }
                 }
             }
